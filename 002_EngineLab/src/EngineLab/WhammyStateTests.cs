@@ -1,0 +1,14 @@
+using Talmevio.Core;
+
+internal static class WhammyStateTests { public static void Run(Action<bool, string> check) { foreach (var axis in new byte[]{1,2,127,255}){var n=new WhammyState(); n.AxisChanged(1,1000,axis,false); check(n.WhammyDeadline==1.25 && !n.WhammyExpired,$"native whammy any axis change {axis}");}
+var same=new WhammyState(); same.AxisChanged(1,1000,1,false); same.AxisChanged(1.1,1100,1,false); check(same.WhammyDeadline==1.25,"native unchanged whammy does not refresh");
+var zero=new WhammyState(); zero.AxisChanged(1,1000,0,false); check(zero.WhammyExpired,"native initial zero axis is not a gesture");
+var draining=new WhammyState(); draining.AxisChanged(.9,900,1,false); draining.BeginSustain(1,1000,false); check(draining.WhammyExpired&&!draining.CatchupExpired&&draining.CatchupDeadline==1.06&&draining.LastGainTick==1000,"native first SP tail requires fresh gesture with 60ms catchup");
+draining.AxisChanged(1.04,1040,2,true); check(draining.Collect(1.05,1050,1480,false,true)==50,"native first gesture catches up from actual hit tick");
+draining.BeginSustain(1.06,1060,true); check(draining.LastGainTick==1050&&!draining.WhammyExpired,"native overlapping SP tail preserves shared origin");
+check(draining.Collect(1.1,1100,1480,false,true)==50&&draining.Collect(1.1,1100,1600,false,true)==0,"native overlapping SP tails do not double credit");
+var held=new WhammyState(); held.BeginSustain(1,1000,false); held.AxisChanged(1.08,1080,1,true); check(held.LastGainTick==1080&&held.Collect(1.1,1100,1480,false,true)==20,"native late gesture does not recover missed early whammy");
+var burst=new WhammyState(); burst.BeginSustain(1,1000,false); burst.AxisChanged(1.01,1010,1,true); burst.AxisChanged(1.2,1200,2,true);
+check(burst.Collect(1.36,1360,1480,false,true)==360,"native score burst alone does not burst whammy"); check(burst.Collect(1.37,1370,1480,true,true)==120,"native release of paid tail bursts remaining whammy"); check(burst.Collect(1.38,1380,1480,true,true)==0,"native whammy burst is never paid twice");
+var grace=new WhammyState(); grace.BeginSustain(1,1000,false); grace.AxisChanged(1,1000,1,true); check(grace.Collect(BitConverter.Int64BitsToDouble(BitConverter.DoubleToInt64Bits(1.25)-1),1249,1480,false,true)==249&&grace.LastCollectionTime==BitConverter.Int64BitsToDouble(BitConverter.DoubleToInt64Bits(1.25)-1),"native final whammy collection precedes deadline by one ULP"); check(grace.Collect(1.25,1250,1480,false,true)==0&&grace.WhammyExpired,"native grace expires inclusively at deadline");
+var clipped=new WhammyState(); clipped.BeginSustain(1,1000,false); clipped.AxisChanged(1,1000,1,true); check(clipped.Collect(1.1,1500,1480,false,true)==480,"native whammy clips to sustain end"); clipped.EndHolding(false); check(clipped.WhammyExpired&&!clipped.HoldingSp,"native last SP tail release cancels gesture grace"); } }
