@@ -4,6 +4,8 @@ internal static class ApplicationConfiguration {
     public static void Initialize() {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -43,7 +43,7 @@ internal sealed class GameWindow : Form {
         if (File.Exists(icon)) Icon = new Icon(icon);
         var title = new Label { Text = "TALMEVIO   ·   Drag to move   ·   Alt+Enter: fullscreen", Dock = DockStyle.Fill,
             ForeColor = Color.FromArgb(211,227,178), TextAlign = ContentAlignment.MiddleCenter };
-        title.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left && !full) { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, IntPtr.Zero); } };
+        title.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left && !full) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); } };
         title.DoubleClick += (_, _) => SetFull(true);
         bar.Controls.Add(title);
         foreach (var item in new[] { ("×", new Action(() => Close())), ("□", new Action(() => SetFull(true))), ("−", new Action(() => WindowState = FormWindowState.Minimized)) }) {
@@ -114,7 +114,8 @@ internal sealed class GameWindow : Form {
                         var values = root.GetProperty("values");
                         var filePath = Path.Combine(saveRoot, "desktop-preferences.json");
                         File.WriteAllText(filePath + ".tmp", values.GetRawText());
-                        File.Move(filePath + ".tmp", filePath, true);
+                        File.Delete(filePath);
+                        File.Move(filePath + ".tmp", filePath);
                     }
                 }
                 catch (Exception ex) when (ex is JsonException || ex is IOException || ex is UnauthorizedAccessException || ex is KeyNotFoundException) { }

@@ -17,9 +17,9 @@ internal static class SharedStrumRecoveryTests
         }
         var wrong=Engine(new[]{Note(0,.5,0),Note(1,1,1),Note(2,1.05,2)});
         wrong.Input(new InputFrame(.5,1,true)); wrong.Input(new InputFrame(1.01,4,true));
-        check(wrong.Result().Hit==1&&wrong.Judgments[2]==Judgment.Unjudged,"intact streak strum cannot skip earlier unmatched playable head");
+        check(wrong.Result().Hit==1&&wrong.Judgments[2]==Judgment.Pending,"intact streak strum cannot skip earlier unmatched playable head");
         wrong.Input(new InputFrame(1.02,2));
-        check(wrong.Judgments[1]==Judgment.Hit&&wrong.Judgments[2]==Judgment.Unjudged,"correcting frets to earliest head uses original buffered strum");
+        check(wrong.Judgments[1]==Judgment.Hit&&wrong.Judgments[2]==Judgment.Pending,"correcting frets to earliest head uses original buffered strum");
         var extra=Engine(new[]{Note(0,.5,0),Note(1,1,1),Note(2,1.05,2)});
         extra.Input(new InputFrame(.99,8,true)); extra.Input(new InputFrame(1.01,4,true)); extra.Advance(1.2);
         check(extra.Result().Hit==1&&extra.Result().Overstrums==1,"second strum while first is unresolved remains a genuine extra strum");
@@ -30,13 +30,13 @@ internal static class SharedStrumRecoveryTests
             var e=new GuitarEngine(new Track("Expert",notes,sp?new[]{new Phrase(384,1152)}:new Phrase[0],new Phrase[0]),map);
             e.Input(new InputFrame(.5,1,true)); double crowd=e.Crowd; e.Input(new InputFrame(1,8,true));
             e.Advance(1.09);
-            check(e.Result().Overstrums==0&&e.Combo==1&&e.Crowd==crowd&&e.Judgments[1]==Judgment.Unjudged,"wrong-fret strum expiry inside "+mode+" window protects streak without a free hit");
+            check(e.Result().Overstrums==0&&e.Combo==1&&e.Crowd==crowd&&e.Judgments[1]==Judgment.Pending,"wrong-fret strum expiry inside "+mode+" window protects streak without a free hit");
             e.Input(new InputFrame(1.1,4)); check(e.Result().Hit==2&&e.Combo==2&&e.Result().Overstrums==0&&(!sp||e.Result().Phrases==1),"corrected "+mode+" after protected buffer expiry retains run and SP phrase");
             e.Input(new InputFrame(1.3,8,true)); check(e.Result().Overstrums==1,"bad strum beyond "+mode+" playable window is still penalized");
         }
         var ordinary=Engine(new[]{Note(0,.5,0),Note(1,1.1,2),Note(2,2,1)});
         ordinary.Input(new InputFrame(.5,1,true)); ordinary.Input(new InputFrame(1,8,true)); ordinary.Advance(1.09);
-        check(ordinary.Result().Overstrums==1&&ordinary.Combo==0&&ordinary.Judgments[1]==Judgment.Unjudged,"ordinary strum head does not receive HOPO-window bad-strum protection");
+        check(ordinary.Result().Overstrums==1&&ordinary.Combo==0&&ordinary.Judgments[1]==Judgment.Pending,"ordinary strum head does not receive HOPO-window bad-strum protection");
         var countIn=Engine(new[]{Note(0,1,0),Note(1,2,1)});
         countIn.Input(new InputFrame(.2,8,true)); check(countIn.Result().Overstrums==0&&countIn.Result().Missed==0,"strumming during initial count-in does not break the untouched chart");
         countIn.Input(new InputFrame(1,1,true)); countIn.Input(new InputFrame(1.5,1,true));

@@ -65,8 +65,8 @@ internal static class Program {
         return engine;
     }
     internal static bool BotNeedsStrum(Note note, int held, int combo) {
-        if ((note.Kind != NoteKind.Normal || note.AllowsTap) && !GuitarEngine.FretsMatch(note.Mask, held,
-            note.Kind == NoteKind.HammerOn || note.AllowsTap)) return !note.AllowsTap && combo == 0;
+        if ((note.Kind != NoteKind.Strum || note.AllowsTap) && !GuitarEngine.FretsMatch(note.Mask, held,
+            note.Kind == NoteKind.Hopo || note.AllowsTap)) return !note.AllowsTap && combo == 0;
         return true;
     }
     private static string LocalPath(string path) =>

@@ -13,8 +13,8 @@ internal static class ReferenceFretTests {
         check(count == 3072, "3072 native five-fret strum/HOPO/tap mask combinations match");
         var map = new TempoMap(480, new[] { new Tempo(0, 120) }, new[] { new Signature(0, 4, 4) }, 0);
         GuitarEngine E(params Note[] notes) => new(new("Expert", notes, Array.Empty<Phrase>(), Array.Empty<Phrase>()), map);
-        foreach (NoteKind kind in new[] { NoteKind.HammerOn, NoteKind.Tap }) {
-            var chord = E(Pn(0, 1.0, 1, NoteKind.Normal), Pn(1, 1.2, 10, kind));
+        foreach (NoteKind kind in new[] { NoteKind.Hopo, NoteKind.Tap }) {
+            var chord = E(Pn(0, 1.0, 1, NoteKind.Strum), Pn(1, 1.2, 10, kind));
             chord.Input(new(1.00, 1, true, false, 0, null, null, false, null, false));
             chord.Input(new(1.20, 1 | 8 | 2, false, false, 0, null, null, false, null, false));
             chord.Input(new(1.22, 1 | 8 | 2, true, false, 0, null, null, false, null, false));
@@ -31,13 +31,13 @@ internal static class ReferenceFretTests {
             sustain.Advance(1.6);
             check(sustain.Result().Hit == 1 && sustain.Result().DroppedSustains == 0, $"{kind} chord sustain keeps valid lower anchor");
 
-            var wrongMask = E(Pn(0, 1.0, 1, NoteKind.Normal), Pn(1, 1.2, 10, kind));
+            var wrongMask = E(Pn(0, 1.0, 1, NoteKind.Strum), Pn(1, 1.2, 10, kind));
             wrongMask.Input(new(1.0, 1, true, false, 0, null, null, false, null, false));
             wrongMask.Input(new(1.2, 14, false, false, 0, null, null, false, null, false));
             wrongMask.Advance(1.3);
             check(wrongMask.Result().Hit == 1, $"{kind} wrong fret between chord notes still rejected");
         }
-        var paidTail = E(Pn(0, 1.0, 16, NoteKind.Normal, 960), Pn(1, 2.0, 2, NoteKind.Normal));
+        var paidTail = E(Pn(0, 1.0, 16, NoteKind.Strum, 960), Pn(1, 2.0, 2, NoteKind.Strum));
         paidTail.Input(new(1.00, 16, true, false, 0, null, null, false, null, false));
         paidTail.Input(new(1.94, 0, false, false, 0, null, null, false, null, false));
         paidTail.Advance(1.95);
@@ -47,26 +47,26 @@ internal static class ReferenceFretTests {
         check(paidTail.Result().Hit == 2 && paidTail.Result().Overstrums == 0, "fully-paid extended tail retains handoff after release before its end");
         check(paidTail.Result().Components.Sustains == frozen && paidTail.ActiveSustainIndices.Length == 0,
             "completed-mask handoff cannot rescore or resurrect a released tail");
-        var penalized = E(Pn(0, 1.0, 16, NoteKind.Normal, 960), Pn(1, 2.0, 2, NoteKind.Normal));
+        var penalized = E(Pn(0, 1.0, 16, NoteKind.Strum, 960), Pn(1, 2.0, 2, NoteKind.Strum));
         penalized.Input(new(1.00, 16, true, false, 0, null, null, false, null, false));
         penalized.Input(new(1.94, 0, false, false, 0, null, null, false, null, false));
         penalized.Input(new(1.99, 26, true, false, 0, null, null, false, null, false));
         penalized.Advance(2.20);
         check(penalized.Result().Hit == 1, "paid-tail handoff still rejects an unrelated higher fret");
 
-        var graded = E(Pn(0, 1.0, 16, NoteKind.Normal, 960), Pn(1, 2.0, 2, NoteKind.Normal));
+        var graded = E(Pn(0, 1.0, 16, NoteKind.Strum, 960), Pn(1, 2.0, 2, NoteKind.Strum));
         graded.Input(new(1.00, 16, true, false, 0, null, null, false, null, false));
         graded.Input(new(2.04, 18, true, false, 0, null, null, false, null, false));
         check(graded.Result().Hit == 2 && graded.Result().Overstrums == 0 && graded.ActiveSustainIndices.Length == 0,
             "completed extended tail permits late handoff without adding sustain score/visuals");
-        var dropped = E(Pn(0, 1.0, 16, NoteKind.Normal, 960), Pn(1, 2.0, 2, NoteKind.Normal));
+        var dropped = E(Pn(0, 1.0, 16, NoteKind.Strum, 960), Pn(1, 2.0, 2, NoteKind.Strum));
         dropped.Input(new(1.00, 16, true, false, 0, null, null, false, null, false));
         dropped.Input(new(1.80, 0, false, false, 0, null, null, false, null, false));
         dropped.Input(new(2.04, 18, true, false, 0, null, null, false, null, false));
         dropped.Advance(2.20);
         check(dropped.Result().Hit == 1, "dropped tail does not receive natural-completion fret grace");
 
-        var completedPenalized = E(Pn(0, 1.0, 16, NoteKind.Normal, 960), Pn(1, 2.0, 2, NoteKind.Normal));
+        var completedPenalized = E(Pn(0, 1.0, 16, NoteKind.Strum, 960), Pn(1, 2.0, 2, NoteKind.Strum));
         completedPenalized.Input(new(1.00, 16, true, false, 0, null, null, false, null, false));
         completedPenalized.Input(new(2.04, 26, true, false, 0, null, null, false, null, false));
         completedPenalized.Advance(2.20);

@@ -94,12 +94,12 @@ internal static class SustainBoundaryTests
         check(regroup.Result().DroppedSustains==1 && Sustains(regroup)==1,"renewed release preserves independent deadline and score origin");
 
         // Chord score is the normalized product of currently scoring lanes (1/2 then 1/1).
-        var chord=Engine(new[]{new Note(0,960,1,new[]{new Gem(0,480),new Gem(1,960)},NoteKind.Normal,false,false)});
+        var chord=Engine(new[]{new Note(0,960,1,new[]{new Gem(0,480),new Gem(1,960)},NoteKind.Strum,false,false)});
         chord.Input(new InputFrame(1,3,true,false,0,null,null,false,null,false));
         chord.Input(new InputFrame(1.372,2,false,false,0,null,null,false,null,false));
         chord.Advance(1.38);
         check(Sustains(chord)==37 && chord.ActiveSustainLanes.Single().Mask==2,"disjoint chord release withholds one burst while remaining lane keeps scoring");
-        var equalChord=Engine(new[]{new Note(0,960,1,new[]{new Gem(0,480),new Gem(1,480)},NoteKind.Normal,false,false)});
+        var equalChord=Engine(new[]{new Note(0,960,1,new[]{new Gem(0,480),new Gem(1,480)},NoteKind.Strum,false,false)});
         equalChord.Input(new InputFrame(1,3,true,false,0,null,null,false,null,false));
         equalChord.Input(new InputFrame(1.372,2,false,false,0,null,null,false,null,false));
         equalChord.Advance(1.38);
@@ -165,7 +165,7 @@ internal static class SustainBoundaryTests
         graceExtendHandoff.Input(new InputFrame(1.4,0,false,false,0,null,null,false,null,false));
         graceExtendHandoff.Input(new InputFrame(1.61,17,true,false,0,null,null,false,null,false));
         graceExtendHandoff.Advance(1.8);
-        check(graceExtendHandoff.Judgments[3]==Judgment.Miss,"completed-mask handoff cannot exempt wrong fret beyond authored end plus grace");
+        check(graceExtendHandoff.Judgments[3]==Judgment.Missed,"completed-mask handoff cannot exempt wrong fret beyond authored end plus grace");
 
         // Host wall-clock pause is controller state, not an engine dependency. Suppression must
         // anchor from the resume base time without touching pending-release eligibility grace.
@@ -182,6 +182,6 @@ internal static class SustainBoundaryTests
 
         GuitarEngine Engine(Note[] notes)=>new(new Track("Expert",notes,Array.Empty<Phrase>(),Array.Empty<Phrase>()),map);
     }
-    internal static Note Note(int i,double t,int lane=0,long length=0,bool sp=false)=>new(i,(long)Math.Round(t*960),t,[new Gem(lane,length)],NoteKind.Normal,sp,false);
+    internal static Note Note(int i,double t,int lane=0,long length=0,bool sp=false)=>new(i,(long)Math.Round(t*960),t,[new Gem(lane,length)],NoteKind.Strum,sp,false);
     internal static long Sustains(GuitarEngine e)=>e.Result().Components.Sustains;
 }

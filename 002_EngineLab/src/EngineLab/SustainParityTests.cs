@@ -76,7 +76,7 @@ internal static class SustainParityTests
         expired.Input(new InputFrame(2, 18, true));
         expired.Advance(2.2);
         check(expired.Result().Hit == 1, "finished sustain cannot exempt a wrong held fret");
-        var tail = new Note(1, 1440, 1.5, [new Gem(1, 0)], NoteKind.HopoGreen);
+        var tail = new Note(1, 1440, 1.5, [new Gem(1, 0)], NoteKind.Hopo);
         var hopoTail = E([Note(0, 1, new Gem(4, 1920)), tail], map);
         hopoTail.Input(new InputFrame(1, 16, true));
         hopoTail.Input(new InputFrame(1.5, 18, false));

@@ -50,7 +50,7 @@ static class FullGameplayParityTests
         {
             var recovery = Engine([Note(0, 0.5, 0), Note(1, 1, 1), Note(2, 1.05, 2, 0, kind, sp: kind == NoteKind.Hopo)], map);
             recovery.Input(new InputFrame(1.01, 4, false, false));
-            check(recovery.Judgments[2] == Judgment.Perfect && recovery.Judgments[1] == Judgment.Miss, "broken chain recovers through overlapping " + (kind == NoteKind.Hopo ? "SP HOPO tap" : "tap") + " candidate");
+            check(recovery.Judgments[2] == Judgment.Hit && recovery.Judgments[1] == Judgment.Missed, "broken chain recovers through overlapping " + (kind == NoteKind.Hopo ? "SP HOPO tap" : "tap") + " candidate");
         }
         var blockedOrdinary = Engine([Note(0, 0.5, 0), Note(1, 1, 1), Note(2, 1.05, 2, 0, NoteKind.Hopo)], map);
         blockedOrdinary.Input(new InputFrame(1.01, 4, false, false));
@@ -58,7 +58,7 @@ static class FullGameplayParityTests
         var blockedIntactStreak = Engine([Note(0, 0.5, 0), Note(1, 1, 1), Note(2, 1.05, 2, 0, NoteKind.Tap)], map);
         blockedIntactStreak.Input(new InputFrame(0.5, 1, true, false));
         blockedIntactStreak.Input(new InputFrame(1.01, 4, false, false));
-        check(blockedIntactStreak.Result().Hit == 1 && blockedIntactStreak.Judgments[2] == Judgment.None, "intact streak does not skip an unmatched pending head to hit a later tap");
+        check(blockedIntactStreak.Result().Hit == 1 && blockedIntactStreak.Judgments[2] == Judgment.Pending, "intact streak does not skip an unmatched pending head to hit a later tap");
         var preparedNext = Engine([Note(0, 1, 0), Note(1, 1.2, 1, 0, NoteKind.Hopo), Note(2, 1.5, 2, 0, NoteKind.Hopo)], map);
         preparedNext.Input(new InputFrame(1, 1, true, false));
         preparedNext.Input(new InputFrame(1.2, 2, false, false));

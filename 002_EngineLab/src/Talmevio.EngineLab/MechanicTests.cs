@@ -75,8 +75,8 @@ internal static class MechanicTests
         missing.Advance(deadline);
         Check(missing.SoloAwards.Single().Time == deadline && missing.Result().SoloBonus == 70 && missing.SoloAwards[0].HitNotes == 2 && missing.SoloAwards[0].TotalNotes == 3, "missed final note closes the solo once at its miss deadline");
 
-        var notes = new[] { N(0, .5, 0, 0, true, false), N(1, 1, 1, 0, true, false), N(2, 2, 2, 0, false) with { Gems = [new Gem(1, 0L), new Gem(2, 0L)] }, N(3, 2.5, 3, 0, false) with { Gems = [new Gem(2, 0L), new Gem(3, 0L)] } };
-        var radioactive = new GuitarEngine(new Track("Expert", notes, [new Phrase(480, 481), new Phrase(960, 961)], [new Phrase(1920, 2401)]), Map);
+        var chordNotes = new[] { N(0, .5, 0, 0, true, false), N(1, 1, 1, 0, true, false), N(2, 2, 2, 0, false) with { Gems = [new Gem(1, 0L), new Gem(2, 0L)] }, N(3, 2.5, 3, 0, false) with { Gems = [new Gem(2, 0L), new Gem(3, 0L)] } };
+        var radioactive = new GuitarEngine(new Track("Expert", chordNotes, [new Phrase(480, 481), new Phrase(960, 961)], [new Phrase(1920, 2401)]), Map);
         radioactive.Input(new InputFrame(.5, 1, true, false, 0));
         radioactive.Input(new InputFrame(1.0, 2, true, false, 0));
         radioactive.Input(new InputFrame(1.1, 2, false, true, 0));
@@ -159,7 +159,7 @@ internal static class MechanicTests
         Check(signature.Tick(next) == signature.Tick(2.00001) + 1 && signature.Tick(double.BitDecrement(next)) < signature.Tick(next), "next meter tick is the first representable time at the boundary");
     }
     private static readonly TempoMap Map = new(480, [new Tempo(0, 120)], [new Signature(0, 4, 4)], 0);
-    private static Note N(int index, double time, int lane = 0, long tail = 0, bool sp = false, bool solo = true) => new(index, (long)Math.Round(time * 960), time, [new Gem(lane, tail)], NoteKind.Normal, sp, solo);
+    private static Note N(int index, double time, int lane = 0, long tail = 0, bool sp = false, bool solo = true) => new(index, (long)Math.Round(time * 960), time, [new Gem(lane, tail)], NoteKind.Strum, sp, solo);
     private static Track SoloTrack(params Note[] notes) => new("Expert", notes, [], notes.Length == 0 ? [] : [new Phrase(notes[0].Tick, notes[^1].Tick + 1)]);
 
 }

@@ -9,9 +9,9 @@ static class PlayabilityTests
         var map=new TempoMap(480,new[]{new Tempo(0,120)},new[]{new Signature(0,4,4)});
         var auto=Program.AutoReplay(new Track("Expert",new[]{
             Note(0,1,5),
-            Note(1,1.3,4,NoteKind.HammerOn),
+            Note(1,1.3,4,NoteKind.Hopo),
             Note(2,1.6,12),
-            Note(3,1.9,8,NoteKind.PullOff)
+            Note(3,1.9,8,NoteKind.Hopo)
         },Array.Empty<Phrase>(),Array.Empty<Phrase>()),map,60);
         check(auto.Result().Hit==4&&auto.Result().Missed==0&&auto.Result().Overstrums==0,
             "bot strums already-matched highest fret after chord instead of faking a legato transition");
@@ -53,7 +53,7 @@ static class PlayabilityTests
         // hammer-on/pull-off rather than as a phantom fast strum.
         foreach(int from in Enumerable.Range(0,5))
         foreach(int to in Enumerable.Range(0,5).Where(v=>v!=from))
-        foreach(NoteKind kind in new[]{NoteKind.HammerOn,NoteKind.PullOff})
+        foreach(NoteKind kind in new[]{NoteKind.Hopo,NoteKind.Hopo})
         {
             int existing=1<<from;
             int incoming=1<<to;
@@ -77,7 +77,7 @@ static class PlayabilityTests
                     $"anchored legato and strum ordering {kind} {from}->{to} strumFirst={strumFirst}");
             }
         }
-        var sequence=Enumerable.Range(0,80).Select(i=>Note(i,1+i*0.125,1<<i%5,i%8==0?NoteKind.Strum:NoteKind.HammerOn)).ToArray();
+        var sequence=Enumerable.Range(0,80).Select(i=>Note(i,1+i*0.125,1<<i%5,i%8==0?NoteKind.Strum:NoteKind.Hopo)).ToArray();
         string? expected=null;
         foreach(int rate in new[]{30,60,75,100,144,240,500,2000})
         {

@@ -45,7 +45,7 @@ internal static class GameplaySnapshotTests
         var stale = cursor.Capture(engine, -100);
         check(stale.Judgments!.SequenceEqual(engine.Judgments), "stale snapshot revision receives full recovery");
         var replacement = Engine(); var replaced = cursor.Capture(replacement, stale.Revision);
-        check(replaced.Judgments != null && replaced.Judgments.All(j => j == Judgment.NONE), "replacement engine invalidates snapshot cursor");
+        check(replaced.Judgments != null && replaced.Judgments.All(j => j == Judgment.Pending), "replacement engine invalidates snapshot cursor");
         check(new GameplaySnapshotCursor().Capture(Engine(0), -1).Events.Length == 0, "empty chart snapshot is valid");
     }
 

@@ -172,7 +172,7 @@ internal static class IntegratedMechanicTests
         exempted.Input(new InputFrame(1,1,true));exempted.Input(new InputFrame(1.295,16));exempted.Input(new InputFrame(1.3,2));exempted.Advance(2);
         check(exempted.CleanLevel==96 && exempted.GhostFrets==0,"fret correction inside 7ms grace is exempt");
     }
-    internal static Note P(int i,double time,int lane,long tail=0,bool sp=false,NoteKind kind=NoteKind.Default) =>
+    internal static Note P(int i,double time,int lane,long tail=0,bool sp=false,NoteKind kind=NoteKind.Strum) =>
         new Note(i,(long)Math.Round(time*960),time,new[]{new Gem(lane,tail)},kind,sp,false);
     internal static Track PowerTrack() => new Track("Expert",new[]{P(0,1,0,480,true)},new[]{new Phrase(960,1441)},Array.Empty<Phrase>());
 }

@@ -2,7 +2,7 @@ namespace Talmevio.Core
 {
     public sealed record InputFrame(
         double SongSeconds,
-        int Frets,
+        int Frets = 0,
         bool Strum = false,
         bool Activate = false,
         double Whammy = 0,

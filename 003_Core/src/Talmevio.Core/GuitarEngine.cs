@@ -362,7 +362,7 @@ public sealed class GuitarEngine
                     if (bufferedTouchSlide is { } slide && slide.Generation == popped.Generation)
                     {
                         bufferedTouchSlide = null;
-                        if (next == slide.Index && results![slide.Index] == Judgment.NotHit && (frets & slide.Mask) == slide.Mask &&
+                        if (next == slide.Index && results![slide.Index] == Judgment.Pending && (frets & slide.Mask) == slide.Mask &&
                             results[slide.Index - 1] == Judgment.Hit)
                         {
                             touchPressed = slide.Mask;
@@ -379,7 +379,7 @@ public sealed class GuitarEngine
                     if (bufferedStrum is { } expiredStrum && expiredStrum.Generation == popped.Generation)
                         ExpireBufferedStrum();
                     break;
-                case "miss" when results![popped.Index] == Judgment.NotHit: Miss(popped.Index); break;
+                case "miss" when results![popped.Index] == Judgment.Pending: Miss(popped.Index); break;
                 case "tick" or "burst" when popped.Tail is { } tail && !tail.Finished:
                     SettleTailScore(tail);
                     break;
@@ -580,7 +580,7 @@ public sealed class GuitarEngine
             journal.Add(new JudgmentEvent(Time, index, "solo_award", score));
         }
     }
-    private void AdvanceCursor() { while (next < results!.Length && results[next] != Judgment.NotHit) next++; }
+    private void AdvanceCursor() { while (next < results!.Length && results[next] != Judgment.Pending) next++; }
     private bool CanLegato(Note note, int candidateIndex)
     {
         if (note.AllowsTap) return Rules.TouchInput || candidateIndex == next || Combo == 0 && comboHasBroken;

@@ -98,7 +98,7 @@ public static class ChartReader
                 var previous = notes.LastOrDefault();
                 bool strumCandidate = gems.Length == 1 && previous is not null && group.Key - previous.Tick <= hopoThreshold && (previous.Gems.Length != 1 || previous.Gems[0].Lane != gems[0].Lane);
                 bool forced = rows.Any(v => v[0] == 5);
-                var kind = rows.Any(v => v[0] == 6) ? NoteKind.Tap : strumCandidate != forced ? NoteKind.HopoGem : NoteKind.ChartStrum;
+                var kind = rows.Any(v => v[0] == 6) ? NoteKind.Tap : strumCandidate != forced ? NoteKind.Hopo : NoteKind.Strum;
                 notes.Add(new Note(notes.Count, group.Key, map.Seconds(group.Key), gems, kind,
                     phrases.Any(p => group.Key >= p.Start && group.Key < p.End), soloes.Any(p => group.Key >= p.Start && group.Key < p.End)));
             }

@@ -24,7 +24,7 @@ if(!File.Exists(setup))return new{status="unconfigured"};
 try{
 var text=await File.ReadAllTextAsync(setup);using var settingsDoc=JsonDocument.Parse(text);var root=settingsDoc.RootElement;
 if(!root.TryGetProperty("websiteAccount",out var websiteAccount)||websiteAccount.ValueKind!=JsonValueKind.True)return new{status="unconfigured"};
-var endpoint=new Uri("https://career-service.example/talmevio-career-api/");if(endpoint.Scheme!="https" || !string.IsNullOrEmpty(endpoint.UserInfo))return new{status="invalid-configuration"};
+var endpoint=new Uri(Environment.GetEnvironmentVariable("TALMEVIO_CAREER_API") ?? "https://career-service.example/talmevio-career-api/");if(endpoint.Scheme!="https" || !string.IsNullOrEmpty(endpoint.UserInfo))return new{status="invalid-configuration"};
 using var request=new HttpRequestMessage(HttpMethod.Get,new Uri(endpoint,"v1/me"));request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",root.GetProperty("token").GetString());
 using var response=await client.SendAsync(request);response.EnsureSuccessStatusCode();using var data=JsonDocument.Parse(await response.Content.ReadAsStringAsync());
 cached=new{status="online",username=data.RootElement.TryGetProperty("username",out var name)?name.GetString():null,season=data.RootElement.GetProperty("season").GetString(),checkedAt=DateTime.UtcNow,categories=data.RootElement.GetProperty("difficulty").Clone()};
@@ -54,7 +54,7 @@ if(!settings.TryGetProperty("playerId",out var configuredOwner)||configuredOwner
 	states[state]="talvilia-sign-in-required";return;}
 var accessToken=token.GetString()!;
 var mode=touch?"talmevio-touch-v3":"talmevio-independent-v1";
-var endpoint=new Uri("https://career-service.example/talmevio-career-api".TrimEnd('/')+"/");
+var endpoint=new Uri((Environment.GetEnvironmentVariable("TALMEVIO_CAREER_API") ?? "https://career-service.example/talmevio-career-api").TrimEnd('/')+"/");
 var known=new Dictionary<string,string>();
 catalogDocument=JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(pack,"catalog.json")));
 foreach(var collection in new[]{"main","bonus","dlc"})if(catalogDocument.RootElement.TryGetProperty(collection,out var levels))foreach(var item in levels.EnumerateArray())known[item.GetProperty("id").GetString()!]=item.TryGetProperty("checksum",out var digest)?digest.GetString()??"":"";

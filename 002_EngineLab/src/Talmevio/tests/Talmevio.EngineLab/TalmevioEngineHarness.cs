@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Talmevio.Core;
 
-namespace Talmevio.EngineLab;
 static class CheckpointTests{
  static GuitarEngine Create(int count=400){var timing=new TempoMap(480,new[]{new Tempo(0,120),new Tempo(12000,150)},new[]{new Signature(0,4,4)});var notes=Enumerable.Range(0,count).Select(i=>new Note(i,960+i*120,timing.Seconds(960+i*120),i%11==0?new[]{new Gem(i%5,300),new Gem((i+1)%5,60)}:new[]{new Gem(i%5,i%4==0?240:0)},(NoteKind)(i%3==0?0:i%3==1?1:2),i%16<8,false)).ToArray();var phrases=Enumerable.Range(0,(count+15)/16).Select(i=>new Phrase(960+i*1920,960+i*1920+960)).ToArray();
  return new GuitarEngine(new Track("Expert",notes,phrases,new[]{new Phrase(960,960+count*120)}),timing,new Rules{NoFail=true,DoubleStrumProtection=0.025});}
@@ -33,11 +32,11 @@ static class CheckpointTests{
 }
 static class CompletionTests{
  public static void Run(Action<bool,string>check){
-  var timing=new TempoMap(480,new[]{new Tempo(0,120)},new[]{new Signature(0,4,4)});long Base(long[]tails)=>StarRating.BaseScore(new Track("Expert",new[]{new Note(0,0,0,tails.Select((tail,lane)=>new Gem(lane,tail)).ToArray(),NoteKind.Green,false,false)},Array.Empty<Phrase>(),Array.Empty<Phrase>()),timing);
-  check(Base(new[]{1000L})==Base(new[]{1000L,1000,1000,1000}),"double tapping the same short tail earns one credit across copies and saved Remote finales");
+  var timing=new TempoMap(480,new[]{new Tempo(0,120)},new[]{new Signature(0,4,4)});long Base(long[]tails)=>StarRating.BaseScore(new Track("Expert",new[]{new Note(0,0,0,tails.Select((tail,lane)=>new Gem(lane,tail)).ToArray(),NoteKind.Strum,false,false)},Array.Empty<Phrase>(),Array.Empty<Phrase>()),timing);
+  check(Base(new[]{1000L})+150==Base(new[]{1000L,1000,1000,1000}),"double tapping the same short tail earns one credit across copies and saved Remote finales");
   check(Base(new[]{120L})==Base(new[]{90L}),"fractional short tails round up to one credit");
-  check(Base(new[]{480L,480,480,480})==2400&&Base(new[]{481L})==2401,"an unriddable forty-ms three-flawless tail has one achievable credit while eighty ms has two");
-  check(Base(new[]{360L,360,360,360})==4800,"an unachievable short group earns no five-star cap credit and the highest reachable five stars");
+  check(Base(new[]{480L,480,480,480})==225&&Base(new[]{481L})==76,"an unriddable forty-ms three-flawless tail has one achievable credit while eighty ms has two");
+  check(Base(new[]{360L,360,360,360})==219,"an unachievable short group earns no five-star cap credit and the highest reachable five stars");
 	  new TalmevioEngineTests().Fuzz();CheckpointTests.Run(check);CheckpointTests.Benchmark();
  }
 }

@@ -9,7 +9,7 @@ internal static class LongChartBreakTests
         var map = new TempoMap(480, new[] { new Tempo(0, 120) }, new[] { new Signature(0, 4, 4) });
         foreach (double overlap in new[] { 9.999, 10.0, 10.001, 14.0 })
         {
-            var e = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 1 + overlap, 1) });
+            var e = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 1 + overlap, 1) });
             e.Input(new InputFrame(1, 1, true)); double fretCrowd = e.Crowd;
             e.Input(new InputFrame(3, 1, true));
             bool forgiven = overlap > 10.0;
@@ -17,7 +17,7 @@ internal static class LongChartBreakTests
             check(forgiven ? e.Crowd == fretCrowd && !e.GuitarAudioMuted : e.Crowd < fretCrowd && e.GuitarAudioMuted, $"gap {overlap:F3}s changes crowd and guitar mix only when a genuine extra strum is penalized");
         }
 
-        var bridge = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, true), Pg(1, 15, 1, 0, NoteKind.Normal, true) }, power: new[] { new Phrase(480, 15360) });
+        var bridge = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, true), Pg(1, 15, 1, 0, NoteKind.Strum, true) }, power: new[] { new Phrase(480, 15360) });
         bridge.Input(new InputFrame(1, 1, true));
         var boundaryResult = bridge.Result(); double bridgeCrowd = bridge.Crowd; int cleanAfterGap = bridge.CleanLevel;
         foreach (double t in new[] { 2.0, 4.0, 7.0, 10.0, 13.0 }) bridge.Input(new InputFrame(t, 1, true));
@@ -26,14 +26,14 @@ internal static class LongChartBreakTests
         check(bridge.Result().Hit == 2 && bridge.Result().Phrases == 1 && bridge.Combo == 2, "first note after free strumming remains hittable and completes intact SP phrase");
 
         // A genuine unmatched buffered strum near the note is still an overstrum once the head arrives.
-        var buffered = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 15, 1, 0, NoteKind.Normal, false) });
+        var buffered = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 15, 1, 0, NoteKind.Strum, false) });
         buffered.Input(new InputFrame(1, 1, true)); buffered.Input(new InputFrame(14.9, 2, true));
         buffered.Advance(14.94);
         check(buffered.Judgments[1] == Judgment.Hit && buffered.Result().Overstrums == 0, "break does not swallow normal buffered early strum into next note");
-        var expiredBuffer = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 15, 1, 0, NoteKind.Normal, false) });
+        var expiredBuffer = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 15, 1, 0, NoteKind.Strum, false) });
         expiredBuffer.Input(new InputFrame(1, 1, true)); expiredBuffer.Input(new InputFrame(14.9, 8, true));
         expiredBuffer.Advance(15.0);
-        check(expiredBuffer.Result().Overstrums == 1 && expiredBuffer.Judgments[1] == Judgment.Miss, "unmatched near-note buffer expiring after break remains a real overstrum");
+        check(expiredBuffer.Result().Overstrums == 1 && expiredBuffer.Judgments[1] == Judgment.Pending, "unmatched near-note buffer expiring after break remains a real overstrum");
 
         // Forgiveness begins at the last chart gem's endpoint minus BreakThreshold; the native
         // strict comparison makes coverage <= endpoint-10 inclusive and only bit-values > it free.
@@ -41,11 +41,11 @@ internal static class LongChartBreakTests
         double coverageEnd = System.Math.BitDecrement(14.93);
         foreach (var c in new[] { (System.Math.BitDecrement(coverageEnd), true), (coverageEnd, false), (14.93, false) })
         {
-            var e = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 15, 1, 0, NoteKind.Normal, false) }, boundaryRules);
+            var e = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 15, 1, 0, NoteKind.Strum, false) }, boundaryRules);
             e.Input(new InputFrame(1, 1, true)); e.Input(new InputFrame(c.Item1, 8, true)); e.Advance(System.Math.BitIncrement(c.Item1));
             check(e.Result().Overstrums == (c.Item2 ? 0 : 1), $"break end-minus-window boundary {c.Item1:R} keeps exact native bit-decrement edge");
         }
-        var earlyLimited = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 15, 1, 0, NoteKind.Normal, false) }, new Rules { EarlyWindow = .15, StrumEarlyAllowance = 0, StrumBuffer = 0 });
+        var earlyLimited = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 15, 1, 0, NoteKind.Strum, false) }, new Rules { EarlyWindow = .15, StrumEarlyAllowance = 0, StrumBuffer = 0 });
         earlyLimited.Input(new InputFrame(1, 1, true)); earlyLimited.Input(new InputFrame(14.9, 8, true)); earlyLimited.Advance(14.91);
         check(earlyLimited.Result().Overstrums == 1, "break ends before configured early window without widening or shifting judgment");
 
@@ -86,7 +86,7 @@ internal static class LongChartBreakTests
         }
 
         // A long gem in an equal-tick chord, rather than the first/short sustain, controls coverage.
-        var unequalChord = Pg(0, 1, 0, 0, NoteKind.Normal, false) with { Gems = new[]
+        var unequalChord = Pg(0, 1, 0, 0, NoteKind.Strum, false) with { Gems = new[]
         { new Gem(0, 960 * 2), new Gem(1, 960 * 7) } };
         var chord = Make(new[] { unequalChord, Pg(1, 18, 2) });
         chord.Input(new InputFrame(1, 3, true)); chord.Advance(8.01);
@@ -98,14 +98,14 @@ internal static class LongChartBreakTests
         var tempoMap = new TempoMap(480, new[] { new Tempo(0, 120), new Tempo(1920, 60) }, new[] { new Signature(0, 4, 4) });
         var everySecond = new Note[]
         {
-            new Note(0, 960, 1, new[] { new Gem(0, 480 * 10) }, NoteKind.Normal, false, false),
-            new Note(1, 10560, 20, new[] { new Gem(1, 0) }, NoteKind.Normal, false, false)
+            new Note(0, 960, 1, new[] { new Gem(0, 480 * 10) }, NoteKind.Strum, false, false),
+            new Note(1, 10560, 20, new[] { new Gem(1, 0) }, NoteKind.Strum, false, false)
         };
         var paced = new GuitarEngine(new Track("Expert", everySecond, Array.Empty<Phrase>(), Array.Empty<Phrase>()), tempoMap);
         paced.Input(new InputFrame(1, 1, true)); paced.Advance(10.01); paced.Input(new InputFrame(12, 1, true));
         check(paced.Result().Overstrums == 1, "sustain coverage integrates tempo changes: end10 to head20 is exactly ten seconds");
 
-        var miss = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 15, 1, 0, NoteKind.Normal, false) });
+        var miss = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 15, 1, 0, NoteKind.Strum, false) });
         miss.Advance(2);
         miss.Input(new InputFrame(4, 1, true)); miss.Advance(16);
         check(miss.Result().Missed == 2 && miss.Result().Overstrums == 0 && miss.GuitarAudioMuted,
@@ -113,19 +113,19 @@ internal static class LongChartBreakTests
 
         // The previous head is intentionally still unresolved: the following break must not
         // erase its strum window and turn one genuine overstrum plus a Miss into free strums.
-        var preBreak = Make(new[] { Pg(0, .5, 0, 0, NoteKind.Normal, false), Pg(1, 1, 1, 0, NoteKind.Normal, false), Pg(2, 15, 2, 0, NoteKind.Normal, false) }, boundaryRules);
+        var preBreak = Make(new[] { Pg(0, .5, 0, 0, NoteKind.Strum, false), Pg(1, 1, 1, 0, NoteKind.Strum, false), Pg(2, 15, 2, 0, NoteKind.Strum, false) }, boundaryRules);
         preBreak.Input(new InputFrame(.5, 1, true));
         preBreak.Input(new InputFrame(1.02, 8, true));
         preBreak.Advance(1.03);
-        check(preBreak.Result().Overstrums == 1 && preBreak.Judgments[1] == Judgment.Miss, "following break does not exempt a still-unresolved previous head inside its late window");
+        check(preBreak.Result().Overstrums == 1 && preBreak.Judgments[1] == Judgment.Pending, "following break does not exempt a still-unresolved previous head inside its late window");
 
         // Free fretting near a HOPO after a break must not count as a ghost fret or lower the clean meter.
-        var breakGhost = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 15, 1, 0, NoteKind.Hopo, false) });
+        var breakGhost = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 15, 1, 0, NoteKind.Hopo, false) });
         breakGhost.Input(new InputFrame(1, 1, true)); int cleanBeforeBreakFret = breakGhost.CleanLevel;
         breakGhost.Input(new InputFrame(14.8, 8, true)); breakGhost.Advance(14.82);
         check(breakGhost.GhostFrets == 0 && breakGhost.CleanLevel == cleanBeforeBreakFret && breakGhost.Combo == 1, "free break fretting near HOPO ghost window cannot silently reduce clean meter");
 
-        var master = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 15, 1, 0, NoteKind.Normal, false), Pg(2, 30, 2, 0, NoteKind.Normal, false) });
+        var master = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 15, 1, 0, NoteKind.Strum, false), Pg(2, 30, 2, 0, NoteKind.Strum, false) });
         master.Input(new InputFrame(1, 1, true)); master.Input(new InputFrame(5, 1, true));
         var snap = master.CreateCheckpoint();
         foreach (var engine in new[] { master, snap })
@@ -140,7 +140,7 @@ internal static class LongChartBreakTests
 
         foreach (int rateHz in new[] { 30, 240 })
         {
-            var e = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false), Pg(1, 15, 1, 0, NoteKind.Normal, false) });
+            var e = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false), Pg(1, 15, 1, 0, NoteKind.Strum, false) });
             e.Input(new InputFrame(1, 1, true));
             for (int f = rateHz + 1; f < 15 * rateHz; f++) { double t = (double)f / rateHz; if (f == 3 * rateHz || f == 8 * rateHz) e.Input(new InputFrame(t, 1, true)); else e.Advance(t); }
             e.Input(new InputFrame(15, 2, true));
@@ -150,7 +150,7 @@ internal static class LongChartBreakTests
         var empty = Make(Array.Empty<Note>());
         empty.Input(new InputFrame(5, 1, true));
         check(empty.Result().Overstrums == 0, "empty track retains harmless strumming");
-        var introOutro = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Normal, false) });
+        var introOutro = Make(new[] { Pg(0, 1, 0, 0, NoteKind.Strum, false) });
         introOutro.Input(new InputFrame(-1, 1, true)); introOutro.Input(new InputFrame(1, 1, true)); introOutro.Input(new InputFrame(20, 1, true));
         check(introOutro.Result().Overstrums == 0 && introOutro.Result().Hit == 1, "single-head intro and outro behavior remains unchanged");
 
@@ -158,6 +158,6 @@ internal static class LongChartBreakTests
             new GuitarEngine(new Track("Expert", notes, power ?? Array.Empty<Phrase>(), Array.Empty<Phrase>()), map, rules);
     }
 
-    internal static Note Pg(int i, double t, int lane = 0, double end = 0, NoteKind kind = NoteKind.Normal, bool sp = false) =>
+    internal static Note Pg(int i, double t, int lane = 0, double end = 0, NoteKind kind = NoteKind.Strum, bool sp = false) =>
         new Note(i, (long)System.Math.Round(t * 960), t, new[] { new Gem(lane, (long)System.Math.Round(System.Math.Max(0, end - t) * 960)) }, kind, sp, false);
 }
