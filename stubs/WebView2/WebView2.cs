@@ -84,7 +84,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly TextBox page = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Both };
+        private readonly Label page = new Label { Dock = DockStyle.Fill, ForeColor = Color.Gainsboro };
         public WebView2() => Controls.Add(page);
         public Color DefaultBackgroundColor { get => page.BackColor; set => page.BackColor = value; }
         public CoreWebView2 CoreWebView2 { get; private set; }
