@@ -82,7 +82,7 @@ internal sealed class DiagnosticWriter : IDisposable
         AtomicJson(Path.Combine(directory, "inputs.json"), snapshot.Inputs);
     }
 
-    private static void AtomicJson<T>(string path, T value)
+    internal static void AtomicJson<T>(string path, T value)
     {
         var temporary = path + ".writing";
         try

@@ -37,9 +37,7 @@ internal sealed class NativeProfiles(string savePath, string quickPlaySavePath)
         lock (StoryGate)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(story));
-            File.Move(temp, path, true);
+            DiagnosticWriter.AtomicJson(path, story);
         }
         return Read(owner, touch);
     }
