@@ -20,5 +20,12 @@ public class AccountTests
         Assert.Equal("online", game.Get("career-ranks").GetProperty("status").GetString());
         Programs.Eventually(() => game.Get("career-board?difficulty=Expert").GetProperty("entries").EnumerateArray()
             .Any(e => e.GetProperty("player").GetString() == "ada" && e.GetProperty("score").GetInt64() == score));
+        game.Post("account/signout");
+        Assert.Equal("signed-out", game.Get("account").GetProperty("status").GetString());
+        var scores = game.Get("scores");
+        Assert.Empty(scores.GetProperty("career").EnumerateObject());
+        Assert.Empty(scores.GetProperty("quickplay").EnumerateObject());
+        using (var refused = game.Send("select", new { id = "main-01", difficulty = "Expert" }))
+            Assert.Equal(401, (int)refused.StatusCode);
     }
 }

@@ -23,6 +23,19 @@ public class GameServerTests
     }
 
     [Fact]
+    public void TheBotHitsEveryNoteAndItsRunIsNotSaved()
+    {
+        using var game = new GameServer();
+        game.SignIn();
+        var song = game.Post("select", new { id = "main-01", difficulty = "Expert", bot = true });
+        game.Token = song.GetProperty("token").GetString()!;
+        var end = game.Post("step", new { time = 30, ended = true }).GetProperty("result");
+        Assert.Equal(song.GetProperty("notes").GetArrayLength(), end.GetProperty("Hit").GetInt32());
+        using var save = game.Send("score-save");
+        Assert.Equal(409, (int)save.StatusCode);
+    }
+
+    [Fact]
     public void LateInputIsFoldedInAndStaleInputRefused()
     {
         using var game = new GameServer();

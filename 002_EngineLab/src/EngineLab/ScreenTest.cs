@@ -94,7 +94,7 @@ void AdvanceTo(double time)
  recovery.Capture(engine,inputs.Count);engine.Advance(time);if(time-lastSaved>=1){WriteDiagnostics();lastSaved=time;}
 }
 using var listener = new HttpListener(); listener.Prefixes.Add($"http://127.0.0.1:{port}/"); listener.Start();
-Console.WriteLine($"Screen bot test http://localhost:{port}/ — {title}; original engine, no production scores.");
+Console.WriteLine($"Screen bot test http://127.0.0.1:{port}/ — {title}; original engine, no production scores.");
 bool stop=false;
 while (!stop)
 {
