@@ -53,7 +53,7 @@ static class PlayabilityTests
         // hammer-on/pull-off rather than as a phantom fast strum.
         foreach(int from in Enumerable.Range(0,5))
         foreach(int to in Enumerable.Range(0,5).Where(v=>v!=from))
-        foreach(NoteKind kind in new[]{NoteKind.Hopo,NoteKind.Hopo})
+        foreach(NoteKind kind in new[]{NoteKind.Hopo,NoteKind.Tap})
         {
             int existing=1<<from;
             int incoming=1<<to;
