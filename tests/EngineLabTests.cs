@@ -57,7 +57,7 @@ public class EngineLabTests
     [Fact]
     public void SelfCheckRunsEveryEngineCheck()
     {
-        var run = Lab("test", Path.Combine(Programs.Root, "002_EngineLab"));
+        var run = Lab("test", Path.Combine(Programs.Root, "EngineLab"));
         Assert.True(run.Code == 0, run.Output[^Math.Min(run.Output.Length, 3000)..]);
         Assert.Matches(@"TOTAL \d+ independent engine checks passed", run.Output);
     }

@@ -20,7 +20,7 @@ static class Programs
         throw new DirectoryNotFoundException("Talmevio.slnx not found");
     }
     public static string Output(string project, string file, string framework = "net10.0") => Path.Combine(Root, project, "bin", Configuration, framework, file);
-    public static string EngineLab => Output("002_EngineLab", "EngineLab.dll");
+    public static string EngineLab => Output("EngineLab", "EngineLab.dll");
 
     public static string TempDirectory() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talmevio-test-" + Guid.NewGuid().ToString("N"))).FullName;
 
@@ -109,7 +109,7 @@ sealed class GameServer : IDisposable
             ["TALMEVIO_XINPUT_STATE"] = PadFile,
             ["SSL_CERT_FILE"] = certificate,
         };
-        string lab = Path.Combine(Programs.Root, "002_EngineLab");
+        string lab = Path.Combine(Programs.Root, "EngineLab");
         server = Programs.Start("dotnet", $"\"{Programs.EngineLab}\" screen-test \"{lab}/presentation/songs/main-01/notes.chart\" Expert \"{lab}/web\" \"{Directory}/diagnostics\" {port}", environment);
         server.WaitFor("Screen bot test");
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };

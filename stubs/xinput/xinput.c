@@ -1,7 +1,7 @@
 /* Stand-in for Windows XInput (xinput1_4.dll), which Linux does not have. Its XInputGetState reports
  * the pads listed in the text file named by TALMEVIO_XINPUT_STATE, one line a pad:
  *   slot buttons lx ly rx ry lt rt
- * Other slots, or no file, are not connected. Built by 002_EngineLab/EngineLab.csproj beside EngineLab. */
+ * Other slots, or no file, are not connected. Built by EngineLab/EngineLab.csproj beside EngineLab. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
