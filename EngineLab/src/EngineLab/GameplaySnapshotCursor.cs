@@ -7,7 +7,7 @@ internal sealed class GameplaySnapshotCursor
 {
     private GuitarEngine? published;
     private int eventCursor, revision;
-    internal sealed record Projection(IReadOnlyList<Talmevio.Core.Judgment>? Judgments, int[][]? Changes, int Revision, JudgmentEvent[] Events);
+    internal sealed record Projection(IReadOnlyList<Judgment>? Judgments, int[][]? Changes, int Revision, JudgmentEvent[] Events);
 
     public Projection Capture(GuitarEngine engine, int? requested)
     {

@@ -20,11 +20,11 @@ static class PlayabilityTests
         {
             foreach(double frameDelay in new[]{0.000,0.001,0.008,0.016,0.040,0.069})
             {
-                var strumFirst=Engine(new[]{Note(0,1,mask)},ref map);
+                var strumFirst=Engine(new[]{Note(0,1,mask)},map);
                 strumFirst.Input(new InputFrame(1-frameDelay,mask));
                 strumFirst.Input(new InputFrame(1,mask,true));
                 strumFirst.Advance(1.2);
-                var fretFirst=Engine(new[]{Note(0,1,mask)},ref map);
+                var fretFirst=Engine(new[]{Note(0,1,mask)},map);
                 fretFirst.Input(new InputFrame(1,0,true));
                 fretFirst.Input(new InputFrame(1+frameDelay,mask));
                 fretFirst.Advance(1.2);
@@ -34,7 +34,7 @@ static class PlayabilityTests
 
             if((mask&(mask-1))!=0)
             {
-                var rolled=Engine(new[]{Note(0,1,mask)},ref map);
+                var rolled=Engine(new[]{Note(0,1,mask)},map);
                 rolled.Input(new InputFrame(0.99,0,true));
                 int pressed=0;
                 double at=1.0;
@@ -60,7 +60,7 @@ static class PlayabilityTests
             if(from>to) existing|=incoming;else incoming|=existing;
             foreach(bool strumFirst in new[]{false,true})
             {
-                var engine=Engine(new[]{Note(0,1,1<<from),Note(1,1.2,1<<to,kind)},ref map);
+                var engine=Engine(new[]{Note(0,1,1<<from),Note(1,1.2,1<<to,kind)},map);
                 engine.Input(new InputFrame(1.000,existing,true));
                 if(strumFirst)
                 {
@@ -81,7 +81,7 @@ static class PlayabilityTests
         string? expected=null;
         foreach(int rate in new[]{30,60,75,100,144,240,500,2000})
         {
-            var engine=Engine(sequence,ref map);
+            var engine=Engine(sequence,map);
             int rendered=0;
             foreach(var note in sequence)
             {
@@ -97,6 +97,6 @@ static class PlayabilityTests
     }
     internal static Note Note(int i,double t,int mask,NoteKind kind=NoteKind.Strum)
         =>new(i,(long)Math.Round(t*480*2),t,Enumerable.Range(0,5).Where(l=>(mask&(1<<l))!=0).Select(l=>new Gem(l,0)).ToArray(),kind);
-    static GuitarEngine Engine(Note[] notes,ref TempoMap map)
+    static GuitarEngine Engine(Note[] notes,TempoMap map)
         =>new(new Track("Expert",notes,Array.Empty<Phrase>(),Array.Empty<Phrase>()),map);
 }

@@ -19,7 +19,7 @@ public sealed class CleanInputTracker
         get
         {
             double result = double.PositiveInfinity;
-            for (int i = 0; i < 5; i++) if ((PendingMask & (1 << i)) != 0) { double due = pendingSince[i] + 0.007; while (due - pendingSince[i] < 0.007) due = Math.BitIncrement(due); while (Math.BitDecrement(due) - pendingSince[i] >= 0.007) due = Math.BitDecrement(due); result = Math.Min(result, due); }
+            for (int i = 0; i < 5; i++) if ((PendingMask & (1 << i)) != 0) { double due = pendingSince[i] + CleanPlayMeter.GhostGraceSeconds; while (due - pendingSince[i] < CleanPlayMeter.GhostGraceSeconds) due = Math.BitIncrement(due); while (Math.BitDecrement(due) - pendingSince[i] >= CleanPlayMeter.GhostGraceSeconds) due = Math.BitDecrement(due); result = Math.Min(result, due); }
             return result;
         }
     }
@@ -40,7 +40,7 @@ public sealed class CleanInputTracker
     {
         if (!double.IsFinite(songTime)) throw new ArgumentOutOfRangeException(nameof(songTime));
         int expired = 0;
-        for (int i = 0; i < 5; i++) { int bit = 1 << i; if ((PendingMask & bit) != 0 && !(songTime - pendingSince[i] < 0.007)) { expired |= bit; pendingSince[i] = -1; } }
+        for (int i = 0; i < 5; i++) { int bit = 1 << i; if ((PendingMask & bit) != 0 && !(songTime - pendingSince[i] < CleanPlayMeter.GhostGraceSeconds)) { expired |= bit; pendingSince[i] = -1; } }
         PendingMask &= ~expired;
         int ghost = expired & ~AcceptedMask;
         int counted = context.Active && context.HasPendingNote && !context.PendingIsStrum && (!context.PendingIsHopo || context.Combo != 0) ? BitOperations.PopCount((uint)ghost) : 0;

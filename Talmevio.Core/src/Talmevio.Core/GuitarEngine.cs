@@ -89,7 +89,7 @@ public sealed class GuitarEngine
         while (whammyVisuals.Count > 2 && (whammyVisuals[1].Time < Time - 5.2 || whammyVisuals.Count > 2048)) whammyVisuals.RemoveAt(0);
     }
     public sealed record WhammyVisualSample(double Time, byte Axis, int Mask);
-    private CleanPlayMeter clean = new(96, false);
+    private CleanPlayMeter clean = new(CleanPlayMeter.Capacity, false);
     public int GhostFrets => cleanInput.GhostFrets;
     private CleanInputTracker cleanInput = new();
     private CrowdMeter crowd = new();
@@ -297,7 +297,7 @@ public sealed class GuitarEngine
     private void Miss(int index)
     {
         if (tails.All(t => t.Finished)) GuitarAudioMuted = true;
-        if (Combo >= 10) journal.Add(new JudgmentEvent(Time, index, "multiplier_lost", score));
+        if (Combo >= Rules.ComboStep) journal.Add(new JudgmentEvent(Time, index, "multiplier_lost", score));
         legatoArmed = false;
         legatoStrumUntil = double.NegativeInfinity;
         results![index] = Judgment.Missed; misses++; Combo = 0; comboHasBroken = true; crowd.Miss(); CheckFailure();
