@@ -4,8 +4,8 @@ using System.Linq;
 using Talmevio.Core;
 
 /// <summary>
-/// Proof checks for the legato-correction retirement/generation fix. Run(Action&lt;bool,string&gt; check) reuses the EngineLab
-/// runner’s check callback.
+/// Legato-correction checks: the native fret-mask matrix, correction expiry with checkpoints, and rapid heads
+/// at every render rate. Run(Action&lt;bool,string&gt; check) reuses the EngineLab runner’s check callback.
 /// </summary>
 internal static class LegatoAuditTests
 {
@@ -24,7 +24,7 @@ internal static class LegatoAuditTests
             for (var target = 0; target < 32; target++) {
                 var mismatches = new List<int>();
                 for (var heldMask = 0; heldMask < 32; heldMask++) {
-                    var e = Engine(pf(0,0.5,31), pf(1,1.0,target,kind,family == "sp_hopo"));
+                    var e = Engine(Note(0,0.5,31), Note(1,1.0,target,kind,family == "sp_hopo"));
                     e.Input(new InputFrame(0.5,31,true,false,0,null,null,false,null,false));
                     e.Input(new InputFrame(0.8,heldMask,false,false,0,null,null,false,null,false));
                     e.Input(new InputFrame(1.0,heldMask,strum,false,0,null,null,false,null,false));
@@ -48,7 +48,7 @@ internal static class LegatoAuditTests
             // The correction expires at the deadline: the value just below it still admits the
             // correction, while the deadline itself and the next representable value miss.
             foreach (var (inputTime, hit) in new[] { (Math.BitDecrement(deadline), true), (deadline, false), (Math.BitIncrement(deadline), false) }) {
-                var notes = new[] { pf(0,0.5,1,NoteKind.Strum), pf(1,1.0,4,NoteKind.Strum), pf(2,2.0,8,NoteKind.Strum) };
+                var notes = new[] { Note(0,0.5,1,NoteKind.Strum), Note(1,1.0,4,NoteKind.Strum), Note(2,2.0,8,NoteKind.Strum) };
                 var same = Engine(notes);
                 same.Input(new InputFrame(0.5,1,true,false,0,null,null,false,null,false));
                 same.Input(new InputFrame(strumTime,8,true,false,0,null,null,false,null,false));
@@ -60,7 +60,7 @@ internal static class LegatoAuditTests
             }
             // Render/input order at the deadline is irrelevant: advancing to the same deadline first
             // must produce the exact same sealed state as delivering the input at the deadline.
-            var input = Engine(pf(0,0.5,1,NoteKind.Strum),pf(1,1.0,4,NoteKind.Strum),pf(2,2.0,8,NoteKind.Strum));
+            var input = Engine(Note(0,0.5,1,NoteKind.Strum),Note(1,1.0,4,NoteKind.Strum),Note(2,2.0,8,NoteKind.Strum));
             input.Input(new InputFrame(0.5,1,true,false,0,null,null,false,null,false));
             input.Input(new InputFrame(strumTime,8,true,false,0,null,null,false,null,false));
             var advanced = input.CreateCheckpoint();
@@ -69,18 +69,18 @@ internal static class LegatoAuditTests
             advanced.Input(new InputFrame(deadline,4,false,false,0,null,null,false,null,false));
             check(input.Events.SequenceEqual(advanced.Events),$"render/input order agrees at correction deadline {strumTime:R}");
         }
-        var x = Engine(pf(0,0.5,1,NoteKind.Strum),pf(1,1.0,4,NoteKind.Strum),pf(2,2.0,8,NoteKind.Strum));
+        var x = Engine(Note(0,0.5,1,NoteKind.Strum),Note(1,1.0,4,NoteKind.Strum),Note(2,2.0,8,NoteKind.Strum));
         x.Input(new InputFrame(0.5,1,true,false,0,null,null,false,null,false));
         x.Input(new InputFrame(0.95,8,true,false,0,null,null,false,null,false));
         x.Input(new InputFrame(1.034,4,true,false,0,null,null,false,null,false));
         check(x.Result().Hit==2 && x.Result().Overstrums==1 && x.Combo==1,"new strum exactly at old correction expiry pays old miss then recovers head");
-        var y = Engine(pf(0,0.5,1,NoteKind.Strum),pf(1,1.0,4,NoteKind.Strum),pf(2,2.0,8,NoteKind.Strum));
+        var y = Engine(Note(0,0.5,1,NoteKind.Strum),Note(1,1.0,4,NoteKind.Strum),Note(2,2.0,8,NoteKind.Strum));
         y.Input(new InputFrame(0.5,1,true,false,0,null,null,false,null,false));
         y.Input(new InputFrame(0.95,8,true,false,0,null,null,false,null,false));
         y.Input(new InputFrame(1.034,4,false,false,0,null,null,true,null,false));
         y.Input(new InputFrame(1.040,4,false,false,0,null,null,false,null,false));
         check(y.Result().Hit==1 && y.Result().Overstrums==0 && y.Combo==1,"nonjudging baseline cancels equal-time pending correction without a synthetic penalty or hit");
-        var scheduled = Engine(pf(0,0.5,1,NoteKind.Strum),pf(1,1.0,2,NoteKind.Strum),pf(2,1.104,4,NoteKind.Tap));
+        var scheduled = Engine(Note(0,0.5,1,NoteKind.Strum),Note(1,1.0,2,NoteKind.Strum),Note(2,1.104,4,NoteKind.Tap));
         scheduled.Input(new InputFrame(0.95,4,true,false,0,null,null,false,null,false));
         var direct = scheduled.CreateCheckpoint();
         scheduled.Advance(1.034);
@@ -89,7 +89,7 @@ internal static class LegatoAuditTests
         check(scheduled.Events.SequenceEqual(direct.Events),"coincident correction expiry and tap recovery agree for scheduled and direct input evaluation");
         // Eighteen misses must still leave a positive crowd; the expiry's final strike must then be
         // sufficient to fail before the coincident tap can recover.
-        var fragile = Enumerable.Range(0,18).Select(i=>pf(i,i*0.02,1)).Concat([pf(18,1.0,2),pf(19,1.104,4,NoteKind.Tap)]).ToArray();
+        var fragile = Enumerable.Range(0,18).Select(i=>Note(i,i*0.02,1)).Concat([Note(18,1.0,2),Note(19,1.104,4,NoteKind.Tap)]).ToArray();
         var audit = new GuitarEngine(new Track("Expert", fragile, [], []), map, new Rules { NoFail=false });
         audit.Input(new InputFrame(0.95,4,true,false,0,null,null,false,null,false));
         var audit2 = audit.CreateCheckpoint();
@@ -101,12 +101,12 @@ internal static class LegatoAuditTests
     // Rapid chord, open and pull-off heads must judge identically at every spacing and render rate.
     static readonly int[] masks = [1,3,2,6,4,12,8,24,16,0];
     static Gem[] gems(int mask) => mask==0 ? [new Gem(7,0)] : Enumerable.Range(0,5).Where(l=>(mask&(1<<l))!=0).Select(l=>new Gem(l,0)).ToArray();
-    internal static Note pf(int i,double time,int mask,NoteKind kind=NoteKind.Strum,bool sp=false)=>new(i, (long)Math.Round(time*960), time, gems(mask), kind, sp, false);
+    internal static Note Note(int i,double time,int mask,NoteKind kind=NoteKind.Strum,bool sp=false)=>new(i, (long)Math.Round(time*960), time, gems(mask), kind, sp, false);
     static void ReorderProof(Action<bool, string> check)
     {
         var map = new TempoMap(480,[new Tempo(0,120)],[new Signature(0,4,4)]);
         foreach (var spacing in new[]{0.025,0.04,0.0625}) {
-            var notes = Enumerable.Range(0,200).Select(i=>pf(i,1+i*spacing,masks[i%masks.Length],i%8==0?NoteKind.Strum:i%3==0?NoteKind.Tap:NoteKind.Hopo)).ToArray();
+            var notes = Enumerable.Range(0,200).Select(i=>Note(i,1+i*spacing,masks[i%masks.Length],i%8==0?NoteKind.Strum:i%3==0?NoteKind.Tap:NoteKind.Hopo)).ToArray();
             JudgmentEvent[]? expected=null;
             foreach(var render in new[]{30,75,240,2000}){
                 var e = new GuitarEngine(new Track("Expert",notes,[],[]),map);

@@ -5,7 +5,7 @@ internal static class SustainBoundaryTests
     public static void Run(Action<bool,string> check)
     {
         TempoMap map=new(480,[new Tempo(0,120)],[new Signature(0,4,4)]);
-        // A2/A3 regression: score-paid grace only becomes non-eligible at its elapsed end.
+        // Score-paid grace only becomes non-eligible at its elapsed end.
         var releaseGrace=Engine(new[]{Note(0,1,0,480)});
         releaseGrace.Input(new InputFrame(1,1,true,false,0,null,null,false,null,false));
         releaseGrace.Input(new InputFrame(1.372,0,false,false,0,null,null,false,null,false));
@@ -26,7 +26,7 @@ internal static class SustainBoundaryTests
         repress.Advance(1.0197916666666667);
         check(Sustains(repress)==0,"score waits while recoverable release is pending");
         repress.Input(new InputFrame(1.022,1,false,false,0,null,null,false,null,false));
-        // A4 regression: recovery catches up only the awards already due at recovery.
+        // Recovery catches up only the awards already due at recovery.
         check(Sustains(repress)==1 && repress.Result().DroppedSustains==0,"repress before grace catches up withheld sustain ticks");
         repress.Advance(1.5);
         check(Sustains(repress)==26,"repress catchup never duplicates queued sustain awards");
@@ -36,7 +36,7 @@ internal static class SustainBoundaryTests
         repressAtDeadline.Input(new InputFrame(1.377,1,false,false,0,null,null,false,null,false));
         check(Sustains(repressAtDeadline)==26 && repressAtDeadline.Result().DroppedSustains==0,"repress at exact release deadline catches up final burst");
 
-        // Regression: dependency cloning preserves pending-release recovery and score classes.
+        // Dependency cloning preserves pending-release recovery and score classes.
         var checkpointSource=Engine(new[]{Note(0,1,0,480)});
         checkpointSource.Input(new InputFrame(1,1,true,false,0,null,null,false,null,false));
         checkpointSource.Input(new InputFrame(1.372,0,false,false,0,null,null,false,null,false));
@@ -46,7 +46,7 @@ internal static class SustainBoundaryTests
         snapshot.Advance(1.38);
         check(Sustains(checkpointSource)==26 && Sustains(snapshot)==18,"checkpoint keeps withheld score and recovery independent");
 
-        // Regression: immediate release uses paid mask after grace and failed enclosing run, then is forever ineligible.
+        // Immediate release uses paid mask after grace and failed enclosing run, then is forever ineligible.
         var immediateRelease=Engine(new[]{Note(0,1,0,480)});
         immediateRelease.Input(new InputFrame(1,1,true,false,0,null,null,false,null,false));
         immediateRelease.Input(new InputFrame(1.4,0,false,false,0,null,null,false,null,false));
@@ -55,7 +55,7 @@ internal static class SustainBoundaryTests
         immediateRelease.Advance(1.5);
         check(immediateRelease.Result().DroppedSustains==1 && Sustains(immediateRelease)==26,"paid tail cannot be reacquired after immediate release");
 
-        // A6 regression: absolute-time replacement of due/future independent heads and real overstrum settle earned score before mask removal.
+        // Absolute-time replacement of due/future independent heads and real overstrum settle earned score before mask removal.
         foreach(var t in new[]{1.0197916666666667,1.375}){
         var replacement=Engine(new[]{Note(0,1,0,480),Note(1,t,0)});
         replacement.Input(new InputFrame(1,1,true,false,0,null,null,false,null,false));
@@ -109,7 +109,7 @@ internal static class SustainBoundaryTests
         check(Sustains(open)==18 && open.ActiveSustainLanes.Length==0,"ordinary open hold obeys release score suppression");
         var late=Engine(new[]{Note(0,1,7,480),Note(1,1.3,1)});late.Input(new InputFrame(1,0,true,false,0,null,null,false,null,false));late.Input(new InputFrame(1.3,2,true,false,0,null,null,false,null,false));late.Advance(1.5);
         check(Sustains(late)==26 && late.Result().Hit==2,"extended open hold remains eligible under colored frets");
-        // A5 regression: membership is live, but amounts retain three origin classes.
+        // Membership is live, but amounts retain three origin classes.
         foreach(bool replacement in new[]{false,true}){
         var mixed=Engine(new[]{Note(0,1,0,480,true),Note(1,replacement?1.4:2,0)});
         mixed.Input(new InputFrame(1,1,true,false,0,null,null,false,null,false));
