@@ -19,10 +19,10 @@ public async Task Clear(){await gate.WaitAsync();try{cached=null;lastResponse=nu
 public async Task<object> Read(){await gate.WaitAsync();try{
 if(lastResponse!=null && DateTime.UtcNow-refreshed<TimeSpan.FromSeconds(60))return lastResponse;
 refreshed=DateTime.UtcNow;
-var setup=Environment.GetEnvironmentVariable("TALMEVIO_RANK_CONFIG") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Talmevio","online-ranks-config.json");
-if(!File.Exists(setup))return new{status="unconfigured"};
+var configPath=LeaderboardAccount.ConfigPath;
+if(!File.Exists(configPath))return new{status="unconfigured"};
 try{
-var text=await File.ReadAllTextAsync(setup);using var settingsDoc=JsonDocument.Parse(text);var root=settingsDoc.RootElement;
+var text=await File.ReadAllTextAsync(configPath);using var settingsDoc=JsonDocument.Parse(text);var root=settingsDoc.RootElement;
 if(!root.TryGetProperty("websiteAccount",out var websiteAccount)||websiteAccount.ValueKind!=JsonValueKind.True)return new{status="unconfigured"};
 var endpoint=new Uri(Environment.GetEnvironmentVariable("TALMEVIO_CAREER_API") ?? "https://career-service.example/talmevio-career-api/");if(endpoint.Scheme!="https" || !string.IsNullOrEmpty(endpoint.UserInfo))return new{status="invalid-configuration"};
 using var request=new HttpRequestMessage(HttpMethod.Get,new Uri(endpoint,"v1/me"));request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",root.GetProperty("token").GetString());
@@ -71,7 +71,7 @@ var remoteProfile=JsonSerializer.Deserialize<NativeProfiles.Profile>(remote.GetP
 var merged=profiles.Merge(owner!,touch,remoteProfile);
 var main=catalogDocument.RootElement.GetProperty("main").EnumerateArray().Select(entry=>entry.GetProperty("id").GetString()!).ToHashSet();
 var submissions=new List<object>();
-foreach(var(key,least)in Eligible(merged.career)){if(!main.Contains(key.Split(':')[1]) || string.IsNullOrEmpty(known[key.Split(':')[1]]))continue;submissions.Add(new{id=key.Split(':')[1],difficulty=key.Split(':')[0],score=least.score,stars=least.stars,completedUtc=least.savedUtc,checksum=known[key.Split(':')[1]]});}
+foreach(var(key,best)in Eligible(merged.career)){if(!main.Contains(key.Split(':')[1]) || string.IsNullOrEmpty(known[key.Split(':')[1]]))continue;submissions.Add(new{id=key.Split(':')[1],difficulty=key.Split(':')[0],score=best.score,stars=best.stars,completedUtc=best.savedUtc,checksum=known[key.Split(':')[1]]});}
 if(submissions.Count>0)
 using(var syncRequest=new HttpRequestMessage(HttpMethod.Post,new Uri(endpoint,"v1/sync"+(touch ? "?mode=touch-v3":"")))){
     syncRequest.Headers.Authorization=new AuthenticationHeaderValue("Bearer",accessToken);

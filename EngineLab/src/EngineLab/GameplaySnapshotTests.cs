@@ -24,8 +24,8 @@ internal static class GameplaySnapshotTests
             else engine.Input(new(note.Time, note.Mask, true));
             var incremental = cursor.Capture(engine, revision);
             revision = incremental.Revision;
-            if (incremental.Judgments is { } fullWrongValues)
-                mirror = fullWrongValues.ToArray();
+            if (incremental.Judgments is { } fullJudgments)
+                mirror = fullJudgments.ToArray();
             else foreach (var change in incremental.Changes!)
                 mirror[change[0]] = (Judgment)change[1];
             equal &= mirror.SequenceEqual(engine.Judgments) &&

@@ -15,8 +15,8 @@ internal static class IntegratedMechanicTests
         check(empty.Result().Hit == 1, "zero-time opening note can be hit early during lead-in");
         GuitarEngine E(Note[] n) => new(new Track("Expert", n, Array.Empty<Phrase>(), Array.Empty<Phrase>()), map);
 
-        var buf = E(new[] { P(0, 1, 1) }); buf.Input(new InputFrame(.98, 1, true)); buf.Input(new InputFrame(1.01, 2));
-        check(buf.Result().Hit == 1 && buf.Result().Overstrums == 0, "strum before matching fret is buffered");
+        var buffered = E(new[] { P(0, 1, 1) }); buffered.Input(new InputFrame(.98, 1, true)); buffered.Input(new InputFrame(1.01, 2));
+        check(buffered.Result().Hit == 1 && buffered.Result().Overstrums == 0, "strum before matching fret is buffered");
         var lateLate = E(new[] { P(0, .5, 0), P(1, 1, 1) }); lateLate.Input(new InputFrame(.5, 1, true)); lateLate.Input(new InputFrame(.94, 1, true)); lateLate.Input(new InputFrame(1.03, 2));
         check(lateLate.Result().Hit == 1 && lateLate.Result().Overstrums == 1, "late fret cannot recover expired strum");
         var lateFret = E(new[] { P(0, 1, 1) }); lateFret.Input(new InputFrame(.89, 2, true));
@@ -65,8 +65,8 @@ internal static class IntegratedMechanicTests
         var expiredAnchor=E(new[] { P(0,1,0),P(1,1.2,1,kind:NoteKind.Hopo) }); expiredAnchor.Advance(1.09);
         expiredAnchor.Input(new InputFrame(1.1,2)); expiredAnchor.Advance(1.15);
         check(expiredAnchor.Result().Hit==0, "broken HOPO chain still needs strum recovery");
-        var hopo67=E(new[] { P(0,1,2),P(1,1.2,0,kind:NoteKind.Hopo) }); hopo67.Input(new InputFrame(1,5,true)); hopo67.Input(new InputFrame(1.2,1));
-        check(hopo67.Result().Hit==2,"anchored pull-off scores by releasing higher fret");
+        var pullOffRelease=E(new[] { P(0,1,2),P(1,1.2,0,kind:NoteKind.Hopo) }); pullOffRelease.Input(new InputFrame(1,5,true)); pullOffRelease.Input(new InputFrame(1.2,1));
+        check(pullOffRelease.Result().Hit==2,"anchored pull-off scores by releasing higher fret");
         var tap=E(new[] { P(0,1,2,kind:NoteKind.Tap),P(1,1.2,2,kind:NoteKind.Tap) });
         tap.Input(new InputFrame(1,4)); tap.Input(new InputFrame(1.2,5));
         check(tap.Result().Hit==2,"normal reference accepts a matching lower-anchor transition for tap");
@@ -95,33 +95,33 @@ internal static class IntegratedMechanicTests
         radioactiveLegato.Input(new InputFrame(1.3,2));
         check(radioactiveLegato.Result().Phrases==1 && radioactiveLegato.FailedPowerNotes.Length==0,"legato overlap strum does not falsely fail Radioactive phrase");
 
-        var altC=new GuitarEngine(PowerTrack(),map);
-        altC.Input(new InputFrame(1,1,true));
-        altC.Input(new InputFrame(1.01,1,false,false,.5));
-        altC.Advance(1.1);
-        check(Math.Abs(altC.WhammyAxis-.5019607843137255)<1e-9 && altC.MeterEarnedTicks>0,
+        var normalizedWhammy=new GuitarEngine(PowerTrack(),map);
+        normalizedWhammy.Input(new InputFrame(1,1,true));
+        normalizedWhammy.Input(new InputFrame(1.01,1,false,false,.5));
+        normalizedWhammy.Advance(1.1);
+        check(Math.Abs(normalizedWhammy.WhammyAxis-.5019607843137255)<1e-9 && normalizedWhammy.MeterEarnedTicks>0,
             "normalized controller whammy reaches byte mechanics and earns SP energy");
         var heldTail=E(new[]{P(0,1,0,480,false)});
         heldTail.Input(new InputFrame(1,1,true));
         heldTail.Input(new InputFrame(1.01,1,false,false,1));
         heldTail.Advance(1.1);
         check(heldTail.WhammyAxis==1 && heldTail.MeterEarnedTicks==0,"ordinary held tail receives visual whammy without free SP energy");
-        var steadyWhammy=new GuitarEngine(PowerTrack(),map);steadyWhammy.Input(new InputFrame(1,1,true));steadyWhammy.Input(new InputFrame(1.01,1,false,false,0,(byte)255));steadyWhammy.Advance(2);
+        var steadyWhammy=new GuitarEngine(PowerTrack(),map);steadyWhammy.Input(new InputFrame(1,1,true));steadyWhammy.Input(new InputFrame(1.01,1,false,false,0,255));steadyWhammy.Advance(2);
         check(steadyWhammy.MeterTicks==3849,"unchanged whammy stops earning after 250ms gesture grace");
-        var lateFirst=new GuitarEngine(PowerTrack(),map);lateFirst.Input(new InputFrame(1,1,true));lateFirst.Input(new InputFrame(1.1,1,false,false,0,(byte)255));lateFirst.Advance(1.2);
+        var lateFirst=new GuitarEngine(PowerTrack(),map);lateFirst.Input(new InputFrame(1,1,true));lateFirst.Input(new InputFrame(1.1,1,false,false,0,255));lateFirst.Advance(1.2);
         check(lateFirst.MeterTicks==3696,"late whammy gesture cannot backfill expired first-gesture catchup");
-        var earlyFirst=new GuitarEngine(PowerTrack(),map);earlyFirst.Input(new InputFrame(1,1,true));earlyFirst.Input(new InputFrame(1.01,1,false,false,0,(byte)255));earlyFirst.Advance(1.2);
+        var earlyFirst=new GuitarEngine(PowerTrack(),map);earlyFirst.Input(new InputFrame(1,1,true));earlyFirst.Input(new InputFrame(1.01,1,false,false,0,255));earlyFirst.Advance(1.2);
         check(earlyFirst.MeterTicks==3792,"first whammy gesture within 60ms catches up to hit tick");
         var release=new GuitarEngine(PowerTrack(),map);
-        release.Input(new InputFrame(1,1,true));release.Input(new InputFrame(1.2,1,false,false,0,(byte)255));
-        release.Input(new InputFrame(1.375,0,false,false,0,(byte)255));release.Advance(1.5);
+        release.Input(new InputFrame(1,1,true));release.Input(new InputFrame(1.2,1,false,false,0,255));
+        release.Input(new InputFrame(1.375,0,false,false,0,255));release.Advance(1.5);
         check(release.MeterTicks==3888,"paid-tail release credits remaining whammy once without early automatic burst");
         var firstMiss=new Track("Expert",new[]{P(0,1,0,960,true),P(1,1.6,0,240,true)},new[]{new Phrase(960,2000)},Array.Empty<Phrase>());
         var mixedPage=new GuitarEngine(firstMiss,map);mixedPage.Input(new InputFrame(1,1,true));
-        mixedPage.Input(new InputFrame(1.01,1,false,false,0,(byte)255));mixedPage.Input(new InputFrame(1.1,1,true,false,0,(byte)255));
+        mixedPage.Input(new InputFrame(1.01,1,false,false,0,255));mixedPage.Input(new InputFrame(1.1,1,true,false,0,255));
         var earnedAtMiss=mixedPage.MeterEarnedTicks;
-        mixedPage.Input(new InputFrame(1.2,1,false,false,0,(byte)0));
-        mixedPage.Input(new InputFrame(1.6,1,true,false,0,(byte)255));mixedPage.Advance(3);
+        mixedPage.Input(new InputFrame(1.2,1,false,false,0,0));
+        mixedPage.Input(new InputFrame(1.6,1,true,false,0,255));mixedPage.Advance(3);
         check(mixedPage.MeterEarnedTicks==earnedAtMiss && mixedPage.Result().Phrases==0,"failed SP phrase disables future and existing tail whammy");
         check(mixedPage.FailedPowerNotes.SequenceEqual(new[]{0,1}),"failed phrase exposes every affected note for ordinary rendering");
         check(!mixedPage.Events.Any(e=>e.Kind=="radioactive_phrase"),"failed phrase never produces completion lightning");
@@ -133,37 +133,37 @@ internal static class IntegratedMechanicTests
         check(nextPhrase.Events.Count(e=>e.Kind=="radioactive_phrase")==1 && nextPhrase.Events.Single(e=>e.Kind=="radioactive_phrase").NoteIndex==1,
             "completion lightning fires once on final successful phrase head");
         var chordWhammy=new GuitarEngine(PowerTrack() with {Notes=new[]{P(0,1,0,480,true) with {Gems=new[]{new Gem(0,480),new Gem(2,480)}}}},map);
-        chordWhammy.Input(new InputFrame(1,5,true));chordWhammy.Input(new InputFrame(1.01,5,false,false,0,(byte)255));chordWhammy.Advance(2);
+        chordWhammy.Input(new InputFrame(1,5,true));chordWhammy.Input(new InputFrame(1.01,5,false,false,0,255));chordWhammy.Advance(2);
         check(chordWhammy.MeterTicks==steadyWhammy.MeterTicks,"chord whammy is shared rather than multiplied by fret count");
-        var ord1 = new Track("Expert",new[]{P(0,1,0,0,true),P(1,2,1,0,true),P(2,10,2)},new[]{new Phrase(960,1000),new Phrase(1920,2000)},Array.Empty<Phrase>());
-        var ord1n=new GuitarEngine(ord1,map);
-        ord1n.Input(new InputFrame(1,1,true));
-        ord1n.Input(new InputFrame(2,2,true,true));
-        check(ord1n.RadioactiveActive && ord1n.Result().Score==104,"last phrase head scores before same-input activation");
-        ord1n.Input(new InputFrame(10,4,true));
-        check(ord1n.Result().Score==206 && !ord1n.RadioactiveActive,"head exactly at expiry precedes deactivation in input update");
-        var exact1n=new GuitarEngine(ord1,map);
-        exact1n.Input(new InputFrame(1,1,true));
-        exact1n.Input(new InputFrame(2,2,true,true));
-        exact1n.Input(new InputFrame(Math.BitIncrement(10),4,true));
-        check(exact1n.Result().Score==156 && !exact1n.RadioactiveActive,"head immediately after expiry receives ordinary multiplier");
-        check(exact1n.Events.Last(e=>e.Kind=="hit").RadioactiveVisual==false,"hit feedback captures ordinary color immediately after power expiry");
-        check(exact1n.Events.First(e=>e.Kind=="hit").RadioactiveVisual==true,
+        var activationTrack = new Track("Expert",new[]{P(0,1,0,0,true),P(1,2,1,0,true),P(2,10,2)},new[]{new Phrase(960,1000),new Phrase(1920,2000)},Array.Empty<Phrase>());
+        var expiryOrder=new GuitarEngine(activationTrack,map);
+        expiryOrder.Input(new InputFrame(1,1,true));
+        expiryOrder.Input(new InputFrame(2,2,true,true));
+        check(expiryOrder.RadioactiveActive && expiryOrder.Result().Score==104,"last phrase head scores before same-input activation");
+        expiryOrder.Input(new InputFrame(10,4,true));
+        check(expiryOrder.Result().Score==206 && !expiryOrder.RadioactiveActive,"head exactly at expiry precedes deactivation in input update");
+        var afterExpiry=new GuitarEngine(activationTrack,map);
+        afterExpiry.Input(new InputFrame(1,1,true));
+        afterExpiry.Input(new InputFrame(2,2,true,true));
+        afterExpiry.Input(new InputFrame(Math.BitIncrement(10),4,true));
+        check(afterExpiry.Result().Score==156 && !afterExpiry.RadioactiveActive,"head immediately after expiry receives ordinary multiplier");
+        check(afterExpiry.Events.Last(e=>e.Kind=="hit").RadioactiveVisual==false,"hit feedback captures ordinary color immediately after power expiry");
+        check(afterExpiry.Events.First(e=>e.Kind=="hit").RadioactiveVisual==true,
             "phrase hit retains green feedback independently of later meter state");
-        var long1 = new Track("Expert",new[]{P(0,1,0,0,true),P(1,2,1,0,true),P(2,3,2,1920,true),
+        var replayTrack = new Track("Expert",new[]{P(0,1,0,0,true),P(1,2,1,0,true),P(2,3,2,1920,true),
             P(3,6,3,240)},
             new[]{new Phrase(960,1000),new Phrase(1920,2000),new Phrase(2880,4801)},new[]{new Phrase(2880,6000)});
         var inputs=new List<InputFrame>{
             new(1,1,true),new(2,2,true),new(2.1,2,false,true),new(3,4,true)};
         for(int i=0;i<10;i++) inputs.Add(new InputFrame(3.01+i*.18,4,false,false,0,(byte)(i%2==0?255:0)));
         inputs.Add(new InputFrame(4.875,0));inputs.Add(new InputFrame(6,8,true));
-        GuitarEngine R(double fps){ var e=new GuitarEngine(long1,map); double c=0;
+        GuitarEngine Replay(double fps){ var e=new GuitarEngine(replayTrack,map); double c=0;
             foreach(var f in inputs){ for(; c<f.SongSeconds; c+=1/fps) if(c>=e.Time) e.Advance(c); e.Input(f); }
             for(;c<20;c+=1/fps) if(c>=e.Time) e.Advance(c); e.Advance(20); return e; }
-        var slow=R(20); var fast=R(240);
+        var slow=Replay(20); var fast=Replay(240);
         check(slow.Result()==fast.Result() && slow.MeterEarnedTicks==fast.MeterEarnedTicks &&
             slow.Events.SequenceEqual(fast.Events),"whammy, activation, release burst and solo replay agree at 20/240Hz");
-        var br=slow.Result().Components; check(slow.Result().Score==br.Heads+br.Sustains+br.Combo+br.Radioactive+br.Clean+br.Solo,
+        var parts=slow.Result().Components; check(slow.Result().Score==parts.Heads+parts.Sustains+parts.Combo+parts.Radioactive+parts.Clean+parts.Solo,
             "score component ledger adds exactly to total");
         var dense=new GuitarEngine(new Track("Expert",new[]{P(0,1,0),P(1,1.3,1,kind:NoteKind.Hopo)},Array.Empty<Phrase>(),Array.Empty<Phrase>()),map);
         dense.Input(new InputFrame(1,1,true));dense.Input(new InputFrame(1.15,16));dense.Advance(1.158);

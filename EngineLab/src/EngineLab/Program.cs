@@ -6,8 +6,7 @@ internal static class Program {
     private static int Main(string[] args) {
         try {
             if (args is { Length: 6 } && args[0] == "screen-test") {
-                string screen = args[1], target = args[2], image = args[3], done = args[4];
-                ScreenTest.Run(screen, target, image, done, int.Parse(args[5])); return 0;
+                ScreenTest.Run(args[1], args[2], args[3], args[4], int.Parse(args[5])); return 0;
             }
             if (args is { Length: 1 } && args[0] == "controller-lifecycle-benchmark") {
                 NativeController.LifecycleBenchmark(); return 0;
@@ -99,13 +98,13 @@ internal static class Program {
                 JsonElement engineTrack = parser.RootElement.GetProperty("normalizedTracks").EnumerateArray().Single(t =>
                     t.GetProperty("instrument").GetString() == "FiveFretGuitar" &&
                     t.GetProperty("difficulty").GetString() == difficulty.ToLowerInvariant());
-                JsonElement[] neutron = engineTrack.GetProperty("notes").EnumerateArray().ToArray();
+                JsonElement[] normalizedNotes = engineTrack.GetProperty("notes").EnumerateArray().ToArray();
                 int engineTypeDifferences = 0, starPowerDifferences = 0;
-                if (neutron.Length != track.Notes.Length) throw new Exception("Chord grouping mismatch");
-                for (int i = 0; i < neutron.Length; i++) {
-                    if (neutron[i].GetProperty("type").GetString() != track.Notes[i].Kind.ToString()) engineTypeDifferences++;
-                    if (neutron[i].GetProperty("isStarPower").GetBoolean() != track.Notes[i].Radioactive ||
-                        neutron[i].GetProperty("isSolo").GetBoolean() != track.Notes[i].Solo) starPowerDifferences++;
+                if (normalizedNotes.Length != track.Notes.Length) throw new Exception("Chord grouping mismatch");
+                for (int i = 0; i < normalizedNotes.Length; i++) {
+                    if (normalizedNotes[i].GetProperty("type").GetString() != track.Notes[i].Kind.ToString()) engineTypeDifferences++;
+                    if (normalizedNotes[i].GetProperty("isStarPower").GetBoolean() != track.Notes[i].Radioactive ||
+                        normalizedNotes[i].GetProperty("isSolo").GetBoolean() != track.Notes[i].Solo) starPowerDifferences++;
                 }
                 typeDifferences += engineTypeDifferences;
                 var fast = AutoReplay(track, song.Timing, 30);

@@ -118,7 +118,7 @@ while (!stop)
      response.ContentType=Path.GetExtension(file).ToLowerInvariant() switch{".png"=>"image/png",".mp4"=>"video/mp4",".webm"=>"video/webm",".mp3"=>"audio/mpeg",".ogg"=>"audio/ogg",".flac"=>"audio/flac",".wav"=>"audio/wav",".js"=>"text/javascript",".css"=>"text/css",".json"=>"application/json",".ttf"=>"font/ttf",_=>"application/octet-stream"};
      using var stream=File.OpenRead(file); long start=0,end=stream.Length-1;
      string? range=request.Headers["Range"];
-     if(range!=null&&range.StartsWith("bytes=")){var one=range[6..].Split('-');if(one.Length!=2||!long.TryParse(one[0],out start)||start<0||start>=stream.Length){response.StatusCode=416;return;}if(one[1].Length>0&&long.TryParse(one[1],out var allowedEnd))end=Math.Min(end,allowedEnd);if(end<start){response.StatusCode=416;return;}response.StatusCode=206;response.Headers["Content-Range"]=$"bytes {start}-{end}/{stream.Length}";}
+     if(range!=null&&range.StartsWith("bytes=")){var bounds=range[6..].Split('-');if(bounds.Length!=2||!long.TryParse(bounds[0],out start)||start<0||start>=stream.Length){response.StatusCode=416;return;}if(bounds[1].Length>0&&long.TryParse(bounds[1],out var allowedEnd))end=Math.Min(end,allowedEnd);if(end<start){response.StatusCode=416;return;}response.StatusCode=206;response.Headers["Content-Range"]=$"bytes {start}-{end}/{stream.Length}";}
      response.Headers["Accept-Ranges"]="bytes";response.ContentLength64=end-start+1;stream.Position=start;
      var buffer=new byte[65536];long remaining=end-start+1;while(remaining>0){int read=stream.Read(buffer,0,(int)Math.Min(buffer.Length,remaining));if(read==0)break;response.OutputStream.Write(buffer,0,read);remaining-=read;}
     }catch(IOException){}catch(HttpListenerException){}catch(ObjectDisposedException){}finally{try{response.Close();}catch{}}});continue;
@@ -130,15 +130,15 @@ while (!stop)
    else if(p=="/account"||p.StartsWith("/account/"))
    {
 	 var action=p=="/account"?"status":p[9..];
-	 bool auth=action=="status"&&request.HttpMethod=="GET";
+	 bool statusRead=action=="status"&&request.HttpMethod=="GET";
 	 var origin=request.Headers["Origin"];
-	 if(origin!=null&&(!Uri.TryCreate(origin,UriKind.Absolute,out var source)||!source.IsLoopback||source.Port!=port)||!auth&&(request.HttpMethod!="POST"||request.Headers["X-Test-Token"]!=token)){response.StatusCode=403;data=System.Text.Encoding.UTF8.GetBytes("Forbidden");}
+	 if(origin!=null&&(!Uri.TryCreate(origin,UriKind.Absolute,out var source)||!source.IsLoopback||source.Port!=port)||!statusRead&&(request.HttpMethod!="POST"||request.Headers["X-Test-Token"]!=token)){response.StatusCode=403;data=System.Text.Encoding.UTF8.GetBytes("Forbidden");}
 	 else
 	 {
-	  if(!auth&&(request.ContentLength64<0||request.ContentLength64>8192)){response.StatusCode=413;data=System.Text.Encoding.UTF8.GetBytes("Request too large");}
+	  if(!statusRead&&(request.ContentLength64<0||request.ContentLength64>8192)){response.StatusCode=413;data=System.Text.Encoding.UTF8.GetBytes("Request too large");}
 	  else
 	  {
-	  using var body=auth?JsonDocument.Parse("{}"):JsonDocument.Parse(request.InputStream);var captured=body.RootElement.Clone();handedOff=true;_=Task.Run(async()=>{try{var result=await accounts.Execute(action,captured);if(result.Changed){await ranks.Clear();await board.Invalidate();}
+	  using var body=statusRead?JsonDocument.Parse("{}"):JsonDocument.Parse(request.InputStream);var captured=body.RootElement.Clone();handedOff=true;_=Task.Run(async()=>{try{var result=await accounts.Execute(action,captured);if(result.Changed){await ranks.Clear();await board.Invalidate();}
 	   using var replyDocument=JsonSerializer.SerializeToDocument(result.Body);var identity=replyDocument.RootElement;if(result.Code==200&&identity.TryGetProperty("playerId",out var playerElement)&&playerElement.ValueKind==JsonValueKind.String&&playerElement.GetString() is string signedInPlayer){bool includeSaved=identity.TryGetProperty("includeSavedScores",out var choice)&&choice.ValueKind==JsonValueKind.True;profiles.ImportLegacy(signedInPlayer,false,includeSaved);await RefreshCareer(signedInPlayer);}
 	   response.StatusCode=result.Code;response.ContentType="application/json";var reply=JsonSerializer.SerializeToUtf8Bytes(result.Body);response.ContentLength64=reply.Length;await response.OutputStream.WriteAsync(reply);}catch(IOException){}catch(HttpListenerException){}finally{try{response.Close();}catch{}}});continue;
 	  }
@@ -216,8 +216,8 @@ while (!stop)
    else if(p=="/select"&&request.HttpMethod=="POST"&&request.Headers["X-Test-Token"]==token)
    {
 	using var body=JsonDocument.Parse(request.InputStream);
-	double offset=body.RootElement.TryGetProperty("doubleStrumMs",out var offsetElement)?offsetElement.GetDouble()/1000:0;
-	if(!double.IsFinite(offset)||offset<0||offset>.05)throw new ArgumentException("Double strum protection must be 0–50 ms");
+	double protection=body.RootElement.TryGetProperty("doubleStrumMs",out var protectionMs)?protectionMs.GetDouble()/1000:0;
+	if(!double.IsFinite(protection)||protection<0||protection>.05)throw new ArgumentException("Double strum protection must be 0–50 ms");
 	var id=body.RootElement.GetProperty("id").GetString()!;var chosenDifficulty=body.RootElement.GetProperty("difficulty").GetString()!;
 	IEnumerable<JsonElement> all=catalog.RootElement.GetProperty("main").EnumerateArray();
 	if(catalog.RootElement.TryGetProperty("bonus",out var bonus))all=all.Concat(bonus.EnumerateArray());
@@ -225,7 +225,7 @@ while (!stop)
 	var item=all.First(e=>e.GetProperty("id").GetString()==id);var directory=Path.Combine(pack,item.GetProperty("path").GetString()!);
 	var reloaded=ChartReader.Read(Path.Combine(directory,"notes.chart"));var selected=reloaded.Tracks[chosenDifficulty];
 	if(inputs.Count>0)WriteDiagnostics();
-	doubleStrumProtection=offset;song=reloaded;track=selected;fullTrack=track;practice=false;practiceStart=0;practiceEnd=7200;difficulty=chosenDifficulty;songId=id;title=item.GetProperty("title").GetString()!;audio=Directory.GetFiles(directory,"song.*").First(p=>new[]{".mp3",".ogg",".wav"}.Contains(Path.GetExtension(p)));
+	doubleStrumProtection=protection;song=reloaded;track=selected;fullTrack=track;practice=false;practiceStart=0;practiceEnd=7200;difficulty=chosenDifficulty;songId=id;title=item.GetProperty("title").GetString()!;audio=Directory.GetFiles(directory,"song.*").First(p=>new[]{".mp3",".ogg",".wav"}.Contains(Path.GetExtension(p)));
 	bot=body.RootElement.TryGetProperty("bot",out var botSelected)&&botSelected.GetBoolean();careerRun=body.RootElement.TryGetProperty("career",out var careerSelected)&&careerSelected.GetBoolean();quickPlay=!careerRun;ResetRun();token=Guid.NewGuid().ToString("N");data=JsonSerializer.SerializeToUtf8Bytes(DescribeSong());response.ContentType="application/json";
    }
    else if(p.StartsWith("/calibration/")&&request.HttpMethod=="POST"&&request.Headers["X-Test-Token"]==token)

@@ -34,15 +34,15 @@ internal static class SustainParityTests
         check(staleCancel.Result().DroppedSustains == 0, "old release event cannot drop re-released sustain early");
         staleCancel.Advance(1.05);
         check(staleCancel.Result().DroppedSustains == 1, "new release owns its own grace deadline");
-        foreach (var ids in new[] { new long[] { 480, 480, 960 }, new long[] { 480, 480, 480 }, new long[] { 480, 480, 0 } })
+        foreach (var lengths in new[] { new long[] { 480, 480, 960 }, new long[] { 480, 480, 480 }, new long[] { 480, 480, 0 } })
         {
-            var hold = E([Note(0, 1, ids.Select((id, i) => new Gem(i, id)).ToArray())], map);
+            var hold = E([Note(0, 1, lengths.Select((length, i) => new Gem(i, length)).ToArray())], map);
             hold.Input(new InputFrame(1, 7, true));
             hold.Input(new InputFrame(1.1, 7, false));
             hold.Advance(3);
-            var expected = ids.Distinct().Count() == 1 ? ids.Take(1) : ids;
+            var expected = lengths.Distinct().Count() == 1 ? lengths.Take(1) : lengths;
             check(hold.Result().Components.Sustains == expected.Sum(n => ScoreMath.SustainAwards(n, 480, 25).Sum(a => a.Points)) && hold.Result().DroppedSustains == 0,
-                "native disjoint scoring/hold " + string.Join(',', ids));
+                "native disjoint scoring/hold " + string.Join(',', lengths));
         }
         foreach (var extendedMask in new[] { 1, 2, 3, 4, 5, 8, 12, 15 })
             foreach (var releaseMask in Enumerable.Range(0, 16))

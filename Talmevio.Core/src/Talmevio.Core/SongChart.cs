@@ -65,7 +65,7 @@ public static class ChartReader
             if (values.Length is < 1 or > 2 || values.Length == 2 && (values[1] < 0 || values[1] > 16)) throw new FormatException("Invalid signature.");
             return new Signature(e.Tick, values[0], values.Length == 2 ? 1 << values[1] : 4);
         });
-        double offset = metadata.TryGetValue("Offset", out var snapshotOffset) ? double.Parse(snapshotOffset, Culture) : 0;
+        double offset = metadata.TryGetValue("Offset", out var chartOffset) ? double.Parse(chartOffset, Culture) : 0;
         if (ini is not null && ini.TryGetValue("delay", out var delay)) offset += double.Parse(delay, Culture) / 1000;
         var map = new TempoMap(resolution, tempos, signatures, offset);
         double hopoThreshold = resolution / 3.0;
@@ -78,13 +78,13 @@ public static class ChartReader
             if (!sections.TryGetValue(name + "Single", out var events)) continue;
             var phrases = events.Where(e => e.Type == "S").Select(e => (e, v: Numbers(e.Value))).Where(x => x.v[0] == 2)
                 .Select(x => new Phrase(x.e.Tick, checked(x.e.Tick + x.v[1]))).ToArray();
-            var soloes = new List<Phrase>();
+            var solos = new List<Phrase>();
             long? soloStart = null;
             foreach (var e in events.Where(e => e.Type == "E").OrderBy(e => e.Tick))
             {
                 var marker = e.Value.Trim('"');
                 if (marker == "solo") soloStart = e.Tick;
-                if (marker == "soloend" && soloStart is not null) { soloes.Add(new Phrase(soloStart.Value, e.Tick)); soloStart = null; }
+                if (marker == "soloend" && soloStart is not null) { solos.Add(new Phrase(soloStart.Value, e.Tick)); soloStart = null; }
             }
 
             var notes = new List<Note>();
@@ -100,9 +100,9 @@ public static class ChartReader
                 bool forced = rows.Any(v => v[0] == 5);
                 var kind = rows.Any(v => v[0] == 6) ? NoteKind.Tap : strumCandidate != forced ? NoteKind.Hopo : NoteKind.Strum;
                 notes.Add(new Note(notes.Count, group.Key, map.Seconds(group.Key), gems, kind,
-                    phrases.Any(p => group.Key >= p.Start && group.Key < p.End), soloes.Any(p => group.Key >= p.Start && group.Key < p.End)));
+                    phrases.Any(p => group.Key >= p.Start && group.Key < p.End), solos.Any(p => group.Key >= p.Start && group.Key < p.End)));
             }
-            tracks[name] = new Track(name, notes.ToArray(), phrases, soloes.ToArray());
+            tracks[name] = new Track(name, notes.ToArray(), phrases, solos.ToArray());
         }
 
         var rawEvents = sections.GetValueOrDefault("Events", []);
