@@ -7,6 +7,7 @@ public class GameServerTests
     {
         using var game = new GameServer();
         Assert.Contains("<title>Talmevio</title>", game.Http.GetStringAsync("/").Result);
+        Assert.Equal(404, (int)game.Http.GetAsync("/style.css").Result.StatusCode); // looked up in the web root given with a closing separator, not refused
         var song = game.Get("song");
         Assert.Equal("Talmevio Sample", song.GetProperty("title").GetString());
         int notes = song.GetProperty("notes").GetArrayLength();

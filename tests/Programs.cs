@@ -104,13 +104,13 @@ sealed class GameServer : IDisposable
         {
             ["TALMEVIO_RANK_CONFIG"] = Path.Combine(Directory, "account.json"),
             ["TALMEVIO_SAVE_PATH"] = Path.Combine(Directory, "data", "talmevio-tour-v1.json"),
-            ["TALMEVIO_CAREER_API"] = $"https://127.0.0.1:{servicePort}/",
+            ["TALMEVIO_CAREER_API"] = $"https://127.0.0.1:{servicePort}/talmevio-career-api", // a base address with no closing separator
             ["TALMEVIO_ACCOUNT_API"] = $"https://127.0.0.1:{servicePort}/",
             ["TALMEVIO_XINPUT_STATE"] = PadFile,
             ["SSL_CERT_FILE"] = certificate,
         };
         string lab = Path.Combine(Programs.Root, "EngineLab");
-        server = Programs.Start("dotnet", $"\"{Programs.EngineLab}\" screen-test \"{lab}/presentation/songs/main-01/notes.chart\" Expert \"{lab}/web\" \"{Directory}/diagnostics\" {port}", environment);
+        server = Programs.Start("dotnet", $"\"{Programs.EngineLab}\" screen-test \"{lab}/presentation/songs/main-01/notes.chart\" Expert \"{lab}/web/\" \"{Directory}/diagnostics\" {port}", environment);
         server.WaitFor("Screen bot test");
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
         Token = Get("song").GetProperty("token").GetString()!;

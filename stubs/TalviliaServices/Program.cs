@@ -1,6 +1,7 @@
 // Stand-in for the online Talvilia account and career services, which cannot be had here.
 // HTTPS on 127.0.0.1 with a self-signed certificate made at start and written as PEM for clients to
-// trust through SSL_CERT_FILE; it answers only what Talmevio calls, for one player:
+// trust through SSL_CERT_FILE; it answers only what Talmevio calls, for one player (the account service at /, the
+// career service under /talmevio-career-api/, as at their default addresses):
 //   TalviliaServices <certificate.pem> <port> <player>
 using System.Net;
 using System.Security.Cryptography;
@@ -26,6 +27,8 @@ var tokens = new HashSet<string>();
 var profiles = new Dictionary<string, JsonObject>();           // mode -> {career, quickplay, story}
 var synced = new Dictionary<string, Dictionary<string, long>>(); // difficulty -> song -> best score
 
+var career = app.MapGroup("/talmevio-career-api");
+
 bool Authorized(HttpRequest r) { lock (gate) return tokens.Contains(r.Headers.Authorization.ToString().Replace("Bearer ", "")); }
 
 app.MapPost("/v1/game/talmevio-connect/claim", (JsonObject body) =>
@@ -36,14 +39,14 @@ app.MapPost("/v1/game/talmevio-connect/claim", (JsonObject body) =>
     return Results.Ok(new { playerId = player, token, includeSavedScores = body["includeSavedScores"]?.GetValue<bool>() == true });
 });
 
-app.MapGet("/v1/me", (HttpRequest r) =>
+career.MapGet("/v1/me", (HttpRequest r) =>
 {
     if (!Authorized(r)) return Results.Unauthorized();
     lock (gate) return Results.Ok(new { username = player, season = "talmevio-independent-v1",
         difficulty = synced.ToDictionary(d => d.Key, d => new { rank = 1, score = d.Value.Values.Sum(), songs = d.Value.Count }) });
 });
 
-app.MapPost("/v1/profile", (HttpRequest r, JsonObject body) =>
+career.MapPost("/v1/profile", (HttpRequest r, JsonObject body) =>
 {
     if (!Authorized(r)) return Results.Unauthorized();
     var mode = body["mode"]?.GetValue<string>() ?? "";
@@ -60,7 +63,7 @@ app.MapPost("/v1/profile", (HttpRequest r, JsonObject body) =>
     }
 });
 
-app.MapPost("/v1/sync", (HttpRequest r, JsonObject body) =>
+career.MapPost("/v1/sync", (HttpRequest r, JsonObject body) =>
 {
     if (!Authorized(r)) return Results.Unauthorized();
     lock (gate)
@@ -73,7 +76,7 @@ app.MapPost("/v1/sync", (HttpRequest r, JsonObject body) =>
     return Results.Ok(new { status = "synced" });
 });
 
-app.MapGet("/v1/board", (HttpRequest r, string difficulty) =>
+career.MapGet("/v1/board", (HttpRequest r, string difficulty) =>
 {
     if (!Authorized(r)) return Results.Unauthorized();
     lock (gate)

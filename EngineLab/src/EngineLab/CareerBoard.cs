@@ -15,7 +15,7 @@ object board;
 try{
 using var settingsDoc=JsonDocument.Parse(await File.ReadAllTextAsync(LeaderboardAccount.ConfigPath));var root=settingsDoc.RootElement;
 if(!root.TryGetProperty("websiteAccount",out var websiteAccount)||websiteAccount.ValueKind!=JsonValueKind.True)return new{status="unconfigured"};
-var endpoint=new Uri(Environment.GetEnvironmentVariable("TALMEVIO_CAREER_API") ?? "https://career-service.example/talmevio-career-api/");if(endpoint.Scheme!="https" || !string.IsNullOrEmpty(endpoint.UserInfo))return new{status="invalid-configuration"};
+var endpoint=new Uri((Environment.GetEnvironmentVariable("TALMEVIO_CAREER_API") ?? "https://career-service.example/talmevio-career-api/").TrimEnd('/')+"/");if(endpoint.Scheme!="https" || !string.IsNullOrEmpty(endpoint.UserInfo))return new{status="invalid-configuration"};
 using var request=new HttpRequestMessage(HttpMethod.Get,new Uri(endpoint,"v1/board?difficulty="+Uri.EscapeDataString(difficulty)));request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",root.GetProperty("token").GetString());
 using var response=await client.SendAsync(request);response.EnsureSuccessStatusCode();using var data=JsonDocument.Parse(await response.Content.ReadAsStringAsync());
 board=online[difficulty]=new{status="online",difficulty,checkedAt=DateTime.UtcNow,entries=data.RootElement.GetProperty("entries").Clone()};

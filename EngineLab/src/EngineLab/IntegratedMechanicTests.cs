@@ -168,6 +168,9 @@ internal static class IntegratedMechanicTests
         var dense=new GuitarEngine(new Track("Expert",new[]{P(0,1,0),P(1,1.3,1,kind:NoteKind.Hopo)},Array.Empty<Phrase>(),Array.Empty<Phrase>()),map);
         dense.Input(new InputFrame(1,1,true));dense.Input(new InputFrame(1.15,16));dense.Advance(1.158);
         check(dense.CleanLevel==88 && dense.GhostFrets==1,"stray fret in nearby legato window applies delayed clean penalty");
+        var chord=new GuitarEngine(new Track("Expert",new[]{P(0,1,0),P(1,1.3,1,kind:NoteKind.Hopo)},Array.Empty<Phrase>(),Array.Empty<Phrase>()),map);
+        chord.Input(new InputFrame(1,1,true));chord.Input(new InputFrame(1.15,16));chord.Input(new InputFrame(1.152,24));chord.Advance(1.16);
+        check(chord.CleanLevel==80 && chord.GhostFrets==2,"stray fret still held when a second stray fret is pressed stays a ghost");
         var exempted=new GuitarEngine(new Track("Expert",new[]{P(0,1,0),P(1,1.3,1,kind:NoteKind.Hopo)},Array.Empty<Phrase>(),Array.Empty<Phrase>()),map);
         exempted.Input(new InputFrame(1,1,true));exempted.Input(new InputFrame(1.295,16));exempted.Input(new InputFrame(1.3,2));exempted.Advance(2);
         check(exempted.CleanLevel==96 && exempted.GhostFrets==0,"fret correction inside 7ms grace is exempt");

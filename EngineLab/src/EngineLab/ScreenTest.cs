@@ -109,7 +109,7 @@ while (!stop)
   }
   if (p.StartsWith("/presentation/")||p=="/stage-effects.js"||p=="/hud.js"||p=="/gpu-highway.js"||p=="/highway.js"||p=="/song-audio.js"||p=="/guitar-mix.js"||p=="/whammy-audio-worklet.js"||p=="/frame-pacing.js"||p=="/loading-scene.js"||p=="/menu-presentation.js"||p=="/menu-atmosphere.js"||p=="/menu-polish.css"||p=="/menu-submenus.css"||p=="/career-story.js"||p=="/career-story.css"||p=="/leaderboard-account.js"||p=="/leaderboard-account.css"||p=="/controller-bindings.js"||p=="/controller-setup.css"||p=="/features.js"||p=="/game.js"||p=="/style.css"||p=="/audio")
   {
-   var baseUrl=p.StartsWith("/presentation/")?pack:Path.GetFullPath(webRoot);
+   var baseUrl=p.StartsWith("/presentation/")?pack:Path.TrimEndingDirectorySeparator(Path.GetFullPath(webRoot));
    string file=p=="/audio"?audio:Path.GetFullPath(Path.Combine(baseUrl,p.StartsWith("/presentation/")?p[14..]:p[1..]));
    if(p!="/audio" && !file.StartsWith(baseUrl+Path.DirectorySeparatorChar)){response.StatusCode=403;continue;}
    if(!File.Exists(file)){response.StatusCode=404;continue;}

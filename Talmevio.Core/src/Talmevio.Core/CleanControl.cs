@@ -30,7 +30,7 @@ public sealed class CleanInputTracker
         int added = currentMask & ~previousMask; PendingMask |= added;
         for (int i = 0; i < 5; i++) { int bit = 1 << i; if ((added & bit) != 0) pendingSince[i] = (heldSustainMask & bit) != 0 ? -1 : songTime; }
         PendingMask &= ~heldSustainMask;
-        int releaseEvents = PendingMask & previousMask;
+        int releaseEvents = PendingMask & previousMask & ~currentMask;
         PendingMask &= ~releaseEvents;
         for (int i = 0; i < 5; i++) if ((releaseEvents & (1 << i)) != 0) pendingSince[i] = -1;
         AcceptedMask &= ~previousMask | currentMask | releaseEvents;
